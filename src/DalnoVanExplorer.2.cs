@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using DalnoVan.Common;
 using DalnoVan.Common.Entities.Settings;
 using DalnoVan.Common.Manager;
-using DalnoVan.Common.Proxy;
 using DalnoVan.Common.Scheduler;
 using DalnoVan.Forms;
 using DalnoVan.Known.Objects;
@@ -19,13 +18,9 @@ using DalnoVan.Plugins.ExchangeVss;
 using DalnoVan.Plugins.MAPI;
 using DalnoVan.Plugins.SQLServer;
 using DalnoVan.Utils.Common;
-using DalnoVan.Utils.Common.Extensions;
 using DalnoVan.Utils.Helpers;
 using DalnoVan.Utils.Helpers.IO;
-using DalnoVan.Utils.Helpers.Log;
-using DalnoVan.Utils.Helpers.Network;
 using DalnoVan.Utils.System;
-using DalnoVan.Utils.System.Security.Principal;
 using Image = System.Drawing.Image;
 
 namespace DalnoVan.Explorer
@@ -351,7 +346,7 @@ namespace DalnoVan.Explorer
 			// e.g. searching :\node would returns true since its name is the same as
 			//      :\node aa and :\nodeParent
 			if (!resource.EndsWith("/") && !resource.EndsWith("\\"))
-				resource += "\\";
+				resource += Path.DirectorySeparatorChar;
 
 			// Uses a prefix match on the name with a trailing separator, so only real descendants
 			// match.
@@ -484,9 +479,9 @@ namespace DalnoVan.Explorer
 			{
 				if (!string.IsNullOrEmpty(strPath))
 				{
-					if ((strPath.IndexOf(":\\") > -1) || (strPath.IndexOf("\\\\") > -1))
+					if ((strPath.IndexOf(":\\") > -1) || (strPath.IndexOf("\\\\") > -1) || strPath.StartsWith("/"))
 					{
-						// Only existing drive-letter or UNC paths can be backed up. Shell
+						// Only existing drive-letter, UNC or "/"-rooted paths can be backed up. Shell
 						// namespace paths starting with ":" are excluded, and any exception counts
 						// as not processible.
 						retVal = (!strPath.StartsWith(":") &&
@@ -892,7 +887,7 @@ namespace DalnoVan.Explorer
 		//===========================================================================
 		private void SetExchangeNodeState(TreeNode node, CheckBoxStates eCheckBoxState, bool forceUpdate, bool recursively, bool updateParent)
 		{
-			CheckBoxStates iState = CheckBoxStates.Checked;
+			CheckBoxStates iState = CheckBoxStates.Unchecked;
 
 			if (eCheckBoxState != CheckBoxStates.Indeterminate)
 			{
@@ -905,11 +900,11 @@ namespace DalnoVan.Explorer
 					string fullPath = ((PluginBackupItem)node.Tag).FullPath;
 					if (IsExchangeResourceScheduled(fullPath))
 					{
-						iState = CheckBoxStates.CheckboxCheckeState;
+						iState = CheckBoxStates.Checked;
 					}
 					else if (IsExchangeResourceChildScheduled(fullPath))
 					{
-						iState = CheckBoxStates.CheckedStateMixChild;
+						iState = CheckBoxStates.ChildChecked;
 					}
 				}
 			}
@@ -938,17 +933,15 @@ namespace DalnoVan.Explorer
 							string fullPath = ((PluginBackupItem)(child.Tag)).FullPath;
 							if (IsExchangeResourceScheduled(fullPath))
 							{
-								state = CheckBoxStates.CheckboxCheckeState;
+								state = CheckBoxStates.Checked;
 							}
 							else if (IsExchangeResourceChildScheduled(fullPath))
 							{
-								state = CheckBoxStates.CheckedStateMixChild;
+								state = CheckBoxStates.ChildChecked;
 							}
 							else
 							{
-								// Here Checked means "not scheduled", the same meaning the parent
-								// rollup gives it.
-								state = CheckBoxStates.Checked;
+								state = CheckBoxStates.Unchecked;
 							}
 							((PluginBackupItem)(child.Tag)).CheckBoxState = state;
 						}
@@ -992,15 +985,15 @@ namespace DalnoVan.Explorer
 				childNodes = objParentTreeNode.Nodes;
 			}
 
-			// A parent is fully scheduled only if every child is CheckboxCheckeState, and
-			// unscheduled only if every child is Checked. The loop ends early once neither can
+			// A parent is fully scheduled only if every child is Checked, and
+			// unscheduled only if every child is Unchecked. The loop ends early once neither can
 			// hold. A parent with no children counts as fully scheduled.
 			int count = childNodes.Count;
 			for (int i = 0; i < count; i++)
 			{
 				CheckBoxStates state = ((PluginBackupItem)(childNodes[i].Tag)).CheckBoxState;
-				allRsourceIsScheduled = allRsourceIsScheduled && (state == CheckBoxStates.CheckboxCheckeState);
-				allResourceIsUnScheduled = allResourceIsUnScheduled && (state == CheckBoxStates.Checked);
+				allRsourceIsScheduled = allRsourceIsScheduled && (state == CheckBoxStates.Checked);
+				allResourceIsUnScheduled = allResourceIsUnScheduled && (state == CheckBoxStates.Unchecked);
 				if (!allRsourceIsScheduled && !allResourceIsUnScheduled)
 				{
 					break;
@@ -1010,15 +1003,15 @@ namespace DalnoVan.Explorer
 			{
 				// updateParent is true, so this call already walks up to the grandparent. The
 				// explicit call below walks the same chain a second time.
-				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.CheckboxCheckeState, false, false, true);
+				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.Checked, false, false, true);
 			}
 			else if (allResourceIsUnScheduled)
 			{
-				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.Checked, false, false, true);
+				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.Unchecked, false, false, true);
 			}
 			else
 			{
-				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.CheckedStateMixChild, false, false, true);
+				SetExchangeNodeState(objParentTreeNode, CheckBoxStates.ChildChecked, false, false, true);
 			}
 
 			if (objParentTreeNode.Parent != null)
@@ -1042,7 +1035,7 @@ namespace DalnoVan.Explorer
 		//===========================================================================
 		private void SetSQLNodeState(TreeNode node, CheckBoxStates eCheckBoxState, bool forceUpdate)
 		{
-			CheckBoxStates iState = CheckBoxStates.Checked;
+			CheckBoxStates iState = CheckBoxStates.Unchecked;
 
 			if (eCheckBoxState != CheckBoxStates.Indeterminate)
 			{
@@ -1055,11 +1048,11 @@ namespace DalnoVan.Explorer
 					string fullPath = ((PluginBackupItem)node.Tag).FullPath;
 					if (IsSQLResourceScheduled(fullPath))
 					{
-						iState = CheckBoxStates.CheckboxCheckeState;
+						iState = CheckBoxStates.Checked;
 					}
 					else if (IsSQLResourceChildScheduled(fullPath))
 					{
-						iState = CheckBoxStates.CheckedStateMixChild;
+						iState = CheckBoxStates.ChildChecked;
 					}
 				}
 			}
@@ -1071,7 +1064,7 @@ namespace DalnoVan.Explorer
 		//===========================================================================
 		private void SetSystemStateNodeState(TreeNode node, CheckBoxStates eCheckBoxState, bool forceUpdate)
 		{
-			CheckBoxStates iState = CheckBoxStates.Checked;
+			CheckBoxStates iState = CheckBoxStates.Unchecked;
 
 			if (eCheckBoxState != CheckBoxStates.Indeterminate)
 			{
@@ -1080,13 +1073,13 @@ namespace DalnoVan.Explorer
 			else
 			{
 				// System state has no partial state, so an item is either fully scheduled or left
-				// Checked, meaning not scheduled.
+				// Unchecked.
 				if (((PluginBackupItem)node.Tag).IsBackupable)
 				{
 					string fullPath = ((PluginBackupItem)node.Tag).FullPath;
 					if (IsSystemStateResourceScheduled(fullPath))
 					{
-						iState = CheckBoxStates.CheckboxCheckeState;
+						iState = CheckBoxStates.Checked;
 					}
 				}
 			}

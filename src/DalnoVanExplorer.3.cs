@@ -553,7 +553,7 @@ namespace DalnoVan.Explorer
         }
 
         /// <summary>
-        /// Both paths get a trailing backslash before they are compared. A shortcut matches when it
+        /// Both paths get a trailing separator before they are compared. A shortcut matches when it
         /// equals, contains or lies inside the resource. For example, resource C:\Data becomes
         /// "C:\Data\" and is a prefix of shortcut "C:\Data\Docs\", so that shortcut matches, while
         /// "C:\Database\" does not.
@@ -569,9 +569,9 @@ namespace DalnoVan.Explorer
 
             string normalizedResourcePath = resource;
 
-            if (!normalizedResourcePath.EndsWith(@"\"))
+            if (!normalizedResourcePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                normalizedResourcePath += @"\";
+                normalizedResourcePath += Path.DirectorySeparatorChar;
             }
 
             ArrayList allShortcutNodes = GetAllShortcutNodes();
@@ -594,9 +594,9 @@ namespace DalnoVan.Explorer
                 {
                     string normalizedShortcutPath = item.Path;
 
-                    if (!normalizedShortcutPath.EndsWith(@"\"))
+                    if (!normalizedShortcutPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        normalizedShortcutPath += @"\";
+                        normalizedShortcutPath += Path.DirectorySeparatorChar;
                     }
 
                     if ((normalizedResourcePath == normalizedShortcutPath) ||
@@ -835,8 +835,8 @@ namespace DalnoVan.Explorer
         /// <summary>
         /// Walks every saved mail resource against the tree from the given node and returns true if
         /// at least one was placed. Nothing happens when the list is empty or the root reports an
-        /// Error. A warning is logged for each unmatched resource only when addWarning is set and h
-        /// is not null.
+        /// Error. A warning is logged for each unmatched resource only when addWarning is set and
+        /// OnLogEvent has a handler.
         /// </summary>
         bool _MapMAPIResourcesToNodes(TreeNode node, bool addWarning)
         {
@@ -848,10 +848,10 @@ namespace DalnoVan.Explorer
                 {
                     if (!_MapMAPIResourcePathToNode(node, element))
                     {
-                        if (addWarning && h != null)
+                        if (addWarning && OnLogEvent != null)
                         {
                             ClientMAPIResource resource = new ClientMAPIResource(element);
-                            h(string.Format("Resource could not be found " +
+                            OnLogEvent(string.Format("Resource could not be found " +
                                 "type: '{0}'; path: '{1}'; ",
                                 resource.DisplayType,
                                 resource.DisplayPath),

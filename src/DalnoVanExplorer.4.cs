@@ -6,32 +6,18 @@ using System.Windows.Forms;
 using Microsoft.VisualBasic.CompilerServices;
 using DalnoVan.Diagnostics;
 using DalnoVan.Plugins.Common;
-using DalnoVan.Plugins.MsOfficeOutlook;
-using DalnoVan.Plugins.Lotus;
 using DalnoVan.Plugins.MAPI;
 using DalnoVan.Plugins.SQLServer;
 using DalnoVan.Plugins.ExchangeVss;
 using DalnoVan.Common;
-using DalnoVan.Common.EventArgs;
-using DalnoVan.Common.Backend;
-using DalnoVan.Entities;
-using DalnoVan.Exceptions;
-using DalnoVan.Exceptions.Database;
 using DalnoVan.Forms;
 using DalnoVan.Resources;
 using DalnoVan.Utils;
 using DalnoVan.Utils.Common;
-using DalnoVan.Utils.Data;
-using DalnoVan.Utils.Network;
 using DalnoVan.Utils.System;
-using DalnoVan.Utils.Log;
 using DalnoVan.WebService;
 using DalnoVan.Known.Objects;
-using DalnoVan.Known.Properties;
-using DalnoVan.Known.Constants;
-using DalnoVan.Utils.QueueSystem;
 using System.Collections.Generic;
-using DalnoVan.Resources.Metadata;
 using DalnoVan.Plugins.ExchangeServer;
 
 namespace DalnoVan.Explorer
@@ -178,9 +164,9 @@ namespace DalnoVan.Explorer
 				// Tag is cast to MAPIRootNode without a check. A load error is only logged; the
 				// root is still added so the user can see it.
 				System.Exception ex = ((MAPIRootNode) mapiRoot.Tag).Error;
-				if (ex != null && m_logger != null)
+				if (ex != null && OnLogEvent != null)
 				{
-					m_logger.Invoke("GetBackupItems for MS Exchange folder level failed", ex, LogAction.ServerResourcesLoading, LogType.MSExchangeWarn, LogStep.EachResourcesLoading, LogResult.Failed);
+					OnLogEvent.Invoke("GetBackupItems for MS Exchange folder level failed", ex, LogAction.ServerResourcesLoading, LogType.MSExchangeWarn, LogStep.EachResourcesLoading, LogResult.Failed);
 				}
 				folderView.Nodes.Add(mapiRoot);
 				_SetMAPIImages(mapiRoot);

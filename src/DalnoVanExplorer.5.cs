@@ -7,14 +7,11 @@ using System.IO;
 using System.Security.Cryptography;
 
 using DalnoVan.Utils;
-using DalnoVan.Utils.IO;
 using DalnoVan.Utils.System;
 using DalnoVan.Forms;
 
 using DalnoVan.Common;
-using KnownObjects = DalnoVan.KnownObjects;
 using DalnoVan.Common.Scheduler;
-using DalnoVan.Common.DalnoVanInformationNS;
 
 using DalnoVan.WebService;
 
@@ -746,7 +743,7 @@ namespace DalnoVan.Explorer
             {
                 // The trailing separator limits the purge to true descendants of the parent
                 // folder.
-                string strItem = parentObj.Path + "\\";
+                string strItem = parentObj.Path + Path.DirectorySeparatorChar;
 
                 childrenCount = m_Resources.Count;
                 for (int i = childrenCount - 1; i > -1; i--)
@@ -834,17 +831,17 @@ namespace DalnoVan.Explorer
             string path = resource;
             // Both paths end with a separator before being compared, so C:\A cannot match C:\AB
             // through the prefix tests below.
-            if (!path.EndsWith("\\"))
+            if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                path += "\\";
+                path += Path.DirectorySeparatorChar;
             }
 
             CShItem nodeTag = (CShItem)treeNode.Tag;
             string nodeTagPath = nodeTag.Path;
 
-            if (!nodeTagPath.EndsWith("\\"))
+            if (!nodeTagPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                nodeTagPath += "\\";
+                nodeTagPath += Path.DirectorySeparatorChar;
             }
 
             if (path == nodeTagPath || (isShortcut && IsResourceScheduled(nodeTagPath)))
@@ -894,9 +891,9 @@ namespace DalnoVan.Explorer
                     if (nodes[i].Text != " : ")
                     {
                         string nodeTagPath2 = ((CShItem)nodes[i].Tag).Path;
-                        if (!nodeTagPath2.EndsWith("\\"))
+                        if (!nodeTagPath2.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         {
-                            nodeTagPath2 += "\\";
+                            nodeTagPath2 += Path.DirectorySeparatorChar;
                         }
                         // Only the one child whose path is a prefix of the resource is followed,
                         // so the walk goes down a single branch.

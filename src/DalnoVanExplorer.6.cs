@@ -15,9 +15,7 @@ using DalnoVan.Utils.Helpers.IO;
 using DalnoVan.Common;
 using DalnoVan.ExchangeVSS;
 using DalnoVan.Plugins.ExchangeVss;
-using DalnoVan.Common.Messaging;
 using DalnoVan.Utils;
-using DalnoVan.HyperV;
 using DalnoVan.Plugins.Common;
 using DalnoVan.Plugins.MAPI;
 using BAKnownObject = DalnoVan.Known.Objects;
@@ -753,12 +751,26 @@ namespace DalnoVan.Explorer
             }
         }
 
+        /// <summary>
+        /// Loads a message's level. Its attachments are kept in ChildNodes, outside the tree, and
+        /// listed when the message is selected, so only the placeholder child goes and the
+        /// attachments get their images.
+        /// </summary>
+        private void FillMessageClassGroup(TreeNode node)
+        {
+            node.Nodes.Clear();
+            foreach (TreeNode child in ((MAPIMessageNode)node.Tag).ChildNodes)
+            {
+                this._SetMAPIImages(child);
+            }
+        }
+
         private void _SetMAPITreeNodeToError(string message, TreeNode node, Exception e)
         {
             //write to log file and GUI
-            if (this.h != null)
+            if (this.OnLogEvent != null)
             {
-                this.h(message, e, BAKnownObject.LogAction.Backup, BAKnownObject.LogType.Warning,
+                this.OnLogEvent(message, e, BAKnownObject.LogAction.Backup, BAKnownObject.LogType.Warning,
                     BAKnownObject.LogStep.Startup, BAKnownObject.LogResult.Error);
             }
 

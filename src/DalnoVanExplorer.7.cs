@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 
-using APIDLL;
 
 using DalnoVan.Utils;
 using DalnoVan.Utils.System;
@@ -15,9 +14,6 @@ using DalnoVan.Plugins;
 using DalnoVan.Plugins.SystemState;
 using DalnoVan.Plugins.ExchangeVss;
 using DalnoVan.Plugins.SQLServer;
-using DalnoVan.Plugins.SignGuard;
-using DalnoVan.Entities;
-using DalnoVan.Entities.Common;
 using DalnoVan.Diagnostics;
 using DalnoVan.Known.Objects;
 using DalnoVan.Known.Objects.Framework;
@@ -25,6 +21,7 @@ using DalnoVan.Resources;
 using DalnoVan.Resources.Constants;
 using BAConstants = DalnoVan.Resources.Constants;
 using ResourceType = DalnoVan.Plugins.Common.PluginBackupItemType;
+using Language = DalnoVan.Resources.Constants.Language;
 
 namespace DalnoVan.Explorer
 {
@@ -572,28 +569,28 @@ namespace DalnoVan.Explorer
                         this.AddPathToHistory(Item.Path);
                 }
 
-                // The boolean passed to d is true for folder and SQL views and false for the
+                // The boolean passed to OnRefreshStatusUpdated is true for folder and SQL views and false for the
                 // Exchange, system state and MAPI views.
-                if (d != null)
-                    d(this, true);
+                if (OnRefreshStatusUpdated != null)
+                    OnRefreshStatusUpdated(this, true);
             }
             else if (e.Node.Tag.GetType().ToString().StartsWith("DalnoVan.Plugins.ExchangeServer") || e.Node.Tag.GetType().ToString().EndsWith("ExchStorageGroup"))
             {
                 this.DisplayExchangeItems();
-                if (d != null)
-                    d(this, false);
+                if (OnRefreshStatusUpdated != null)
+                    OnRefreshStatusUpdated(this, false);
             }
             else if (e.Node.Tag.GetType().ToString().EndsWith("SQLDbServer"))
             {
                 this.DisplaySQLItems(e.Node.Text);
-                if (d != null)
-                    d(this, true);
+                if (OnRefreshStatusUpdated != null)
+                    OnRefreshStatusUpdated(this, true);
             }
             else if (e.Node.Tag.GetType().ToString().EndsWith("SystemStateBackend"))
             {
                 this.DisplaySystemStateItems(((DalnoVan.Plugins.Common.PluginBackupItem)selectedNode.Tag).CheckBoxState == CheckBoxStates.Checked);
-                if (d != null)
-                    d(this, false);
+                if (OnRefreshStatusUpdated != null)
+                    OnRefreshStatusUpdated(this, false);
             }
             else if (e.Node.Tag.GetType().ToString() == typeof(DalnoVan.Plugins.ExchangeVss.ExchangeVssItem).ToString())
             {
@@ -602,9 +599,9 @@ namespace DalnoVan.Explorer
             else if (e.Node.Tag.GetType().BaseType == typeof(DalnoVan.Plugins.MAPI.MAPIBaseNode))
             {
                 this._FillListView();
-                if (d != null)
+                if (OnRefreshStatusUpdated != null)
                 {
-                    d(this, false);
+                    OnRefreshStatusUpdated(this, false);
                 }
             }
 
@@ -615,9 +612,9 @@ namespace DalnoVan.Explorer
                 this.Cursor = Cursors.Default;
             }
 
-            if (this.f != null)
+            if (this.OnNodeChanged != null)
             {
-                this.f();
+                this.OnNodeChanged();
             }
         }
 

@@ -11,12 +11,11 @@ using DalnoVan.Common;
 using DalnoVan.Common.Scheduler;
 using DalnoVan.Diagnostics.Interfaces;
 using DalnoVan.ExchangeVSS;
-using DalnoVan.Forms.Controller;
+using DalnoVan.Forms;
 using DalnoVan.Known.Objects;
 using DalnoVan.Known.Objects.Framework;
 using DalnoVan.Plugins;
 using DalnoVan.Plugins.Common;
-using DalnoVan.Plugins.ESE;
 using DalnoVan.Plugins.ExchangeVss;
 using DalnoVan.Resources.Constants.Language;
 using DalnoVan.Utils;
@@ -24,11 +23,6 @@ using DalnoVan.Utils.Common;
 using DalnoVan.Utils.Helpers.IO;
 using DalnoVan.Utils.System;
 using DalnoVan.Utils.Text;
-using DalnoVan.WebService.Plugins;
-using DalnoVan.WebService.Plugins.BackupRestore;
-using DalnoVan.WebService.Plugins.Common;
-using DalnoVan.WebService.Plugins.Entities;
-using DalnoVan.WebService.Plugins.Utils;
 using MAPI = DalnoVan.Plugins.MAPI;
 using SystemState = DalnoVan.Plugins.SystemState;
 using ExchangeServer = DalnoVan.Plugins.ExchangeServer;
@@ -167,7 +161,7 @@ namespace DalnoVan.Explorer
         /// </summary>
         public void RefreshSelected()
         {
-            MainForm.Cursor = Cursors.WaitCursor;
+            Controller.MainForm.Cursor = Cursors.WaitCursor;
             try
             {
                 if (folderView.SelectedNode == null)
@@ -272,7 +266,7 @@ namespace DalnoVan.Explorer
             }
             finally
             {
-                MainForm.Cursor = Cursors.Default;
+                Controller.MainForm.Cursor = Cursors.Default;
             }
         }
 
