@@ -97,7 +97,6 @@ namespace DalnoVan.Explorer
         public long Length { get { return info is FileInfo ? ((FileInfo)info).Length : 0; } }
         public DateTime CreationTime { get { return info == null ? DateTime.MinValue : info.CreationTime; } }
         public DateTime LastWriteTime { get { return info == null ? DateTime.MinValue : info.LastWriteTime; } }
-        public DateTime LastAccessTime { get { return info == null ? DateTime.MinValue : info.LastAccessTime; } }
 
         /// <summary>Sorts virtual items first, then disks, folders and files.</summary>
         public int SortFlag

@@ -70,7 +70,7 @@ namespace DalnoVan.Explorer
 					}
 
 					// Paths are compared in upper case, so the match ignores case.
-					DrillTree(folderView.SelectedNode.Nodes, folderPath.ToUpper(), ref isFolderFound);
+					DrillTree(Root.Nodes, folderPath.ToUpper(), ref isFolderFound);
 				}
 
 				finally

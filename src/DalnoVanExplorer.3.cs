@@ -774,7 +774,7 @@ namespace DalnoVan.Explorer
                         bAllChildrenSelected = (bAllChildrenSelected && (checkBoxState == CheckBoxStates.Checked));
                         bAllChildrenUnSelected = (bAllChildrenUnSelected && (checkBoxState == CheckBoxStates.Unchecked || checkBoxState == CheckBoxStates.DisabledUnChecked));
 
-                        // Once both flags are false, the result is Indeterminate and no further
+                        // Once both flags are false, the result is Partial and no further
                         // children can change it.
                         if (!bAllChildrenSelected && !bAllChildrenUnSelected)
                         {
@@ -796,7 +796,7 @@ namespace DalnoVan.Explorer
             }
             else
             {
-                SetTreeNodeState(objParentTreeNode, CheckBoxStates.Indeterminate, false, false);
+                SetTreeNodeState(objParentTreeNode, CheckBoxStates.Partial, false, false);
             }
 
             if (objParentTreeNode.Parent != null)

@@ -165,8 +165,7 @@ namespace DalnoVan.Explorer
                             result = DateTime.Compare(l.CreationTime, r.CreationTime);
                             break;
                         case SortCriteria.ModifiedDate:
-                            // The ModifiedDate column orders by LastAccessTime.
-                            result = DateTime.Compare(l.LastAccessTime, r.LastAccessTime);
+                            result = DateTime.Compare(l.LastWriteTime, r.LastWriteTime);
                             break;
                         default:
                             result = String.Compare(l.DisplayName, r.DisplayName);
