@@ -130,8 +130,13 @@ namespace DalnoVan.Explorer
         public ArrayList GetItems(bool refresh, bool isHomeProfile)
         {
             if (items == null || refresh)
-                items = ReadFiles(Path.StartsWith("::{" + ShellDll.DesktopGUID) ? DesktopFolder() : info as DirectoryInfo);
+                items = Read(IsDesktop ? DesktopFolder() : info as DirectoryInfo, false, new ArrayList());
             return items;
+        }
+
+        private bool IsDesktop
+        {
+            get { return Path == "::{" + ShellDll.DesktopGUID + "}"; }
         }
 
         private static DirectoryInfo DesktopFolder()
@@ -149,40 +154,25 @@ namespace DalnoVan.Explorer
                     list.Add(new CShItem(drive.RootDirectory.FullName, this));
                 return list;
             }
-            DirectoryInfo folder = info as DirectoryInfo;
-            if (Path.StartsWith("::{" + ShellDll.DesktopGUID))
-            {
-                list.Add(new CShItem(ShellDll.CSIDL.DRIVES, this));
-                folder = DesktopFolder();
-            }
-            if (folder != null && folder.Exists)
-            {
-                try
-                {
-                    foreach (DirectoryInfo child in folder.GetDirectories())
-                        list.Add(new CShItem(child.FullName, this));
-                }
-                catch (UnauthorizedAccessException)
-                {
-                    // a folder that cannot be read shows no children
-                }
-            }
-            return list;
+            if (!IsDesktop)
+                return Read(info as DirectoryInfo, true, list);
+            list.Add(new CShItem(ShellDll.CSIDL.DRIVES, this));
+            return Read(DesktopFolder(), true, list);
         }
 
-        private ArrayList ReadFiles(DirectoryInfo folder)
+        /// <summary>Adds the folder's subfolders or files.</summary>
+        private ArrayList Read(DirectoryInfo folder, bool folders, ArrayList list)
         {
-            ArrayList list = new ArrayList();
             if (folder != null && folder.Exists)
             {
                 try
                 {
-                    foreach (FileInfo child in folder.GetFiles())
+                    foreach (FileSystemInfo child in folders ? (FileSystemInfo[])folder.GetDirectories() : folder.GetFiles())
                         list.Add(new CShItem(child.FullName, this));
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    // a folder that cannot be read shows no children
+                    // nothing more is listed from a folder that cannot be read
                 }
             }
             return list;
