@@ -539,7 +539,7 @@ namespace DalnoVan.Explorer
 				{
 					// A fully Checked or Unchecked parent passes its state straight down.
 					// Otherwise the item's state comes from the schedule: Checked if the item
-					// itself is scheduled, Partial if something beneath it is.
+					// itself is scheduled, ChildChecked if something beneath it is.
 					if (parentState == DalnoVan.Utils.Common.CheckBoxStates.Checked || parentState == DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
 					{
 						state = parentState;
@@ -554,7 +554,7 @@ namespace DalnoVan.Explorer
 						{
 							if (IsExchangeResourceChildScheduled(item.FullPath))
 							{
-								state = DalnoVan.Utils.Common.CheckBoxStates.Partial;
+								state = DalnoVan.Utils.Common.CheckBoxStates.ChildChecked;
 							}
 						}
 					}
@@ -566,7 +566,7 @@ namespace DalnoVan.Explorer
 						case DalnoVan.Utils.Common.CheckBoxStates.Unchecked:
 							lvItem.StateImageIndex = 1;
 							break;
-						case DalnoVan.Utils.Common.CheckBoxStates.Partial:
+						case DalnoVan.Utils.Common.CheckBoxStates.ChildChecked:
 							lvItem.StateImageIndex = 3;
 							break;
 						default:
@@ -767,6 +767,9 @@ namespace DalnoVan.Explorer
 				return;
 			}
 			currentListView = newView;
+			// A sorter left by a click on a mailbox column would sort the new view's rows as well.
+			filesView.ListViewItemSorter = null;
+			filesView.Sorting = SortOrder.None;
 			filesView.Items.Clear();
 			// Column 0 holds the name and is always kept; the remaining columns are rebuilt for
 			// the new view.

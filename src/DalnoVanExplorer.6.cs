@@ -347,10 +347,14 @@ namespace DalnoVan.Explorer
                 ExchangeVssItem parentItem = selectedNode.Parent.Tag as ExchangeVssItem;
                 if (selectedItem != null && parentItem != null)
                 {
-                    // The parent takes the child's state as it is, not a value computed from all
-                    // of its own children. One checked child therefore marks every ancestor
-                    // Checked.
-                    parentItem.CheckBoxState = selectedItem.CheckBoxState;
+                    // The parent's state is worked out from all of its children: Checked when all
+                    // are, Unchecked when none is ticked, otherwise partial.
+                    if (parentItem.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Checked))
+                        parentItem.CheckBoxState = CheckBoxStates.Checked;
+                    else if (parentItem.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Unchecked || child.CheckBoxState == CheckBoxStates.None))
+                        parentItem.CheckBoxState = CheckBoxStates.Unchecked;
+                    else
+                        parentItem.CheckBoxState = CheckBoxStates.ChildrenModified;
                     this.SetTreeNodeState(selectedNode.Parent, parentItem.CheckBoxState, false);
 
                     //set parent
@@ -535,10 +539,10 @@ namespace DalnoVan.Explorer
         {
             if (metadata != null)
             {
-                // Matching uses reference equality, so only the same metadata instance counts as
-                // present. An equal but separate instance is added again.
+                // Stores match by logical path and name, so a store given beforehand counts as
+                // present.
                 List<ExchangeStoreMetadata> items = this.ExchangeVssStores.FindAll((item) 
-                    => item == metadata);
+                    => item.LogicalPath == metadata.LogicalPath && item.Name == metadata.Name);
                 if (items == null ||
                     items.Count == 0)
                 {
@@ -570,7 +574,7 @@ namespace DalnoVan.Explorer
 
         private void RemoveExchangeVssItemToResources(ExchangeStoreMetadata metadata)
         {
-            int count = this.ExchangeVssStores.RemoveAll((item) => item == metadata);
+            int count = this.ExchangeVssStores.RemoveAll((item) => item.LogicalPath == metadata.LogicalPath && item.Name == metadata.Name);
             // The OR keeps an earlier modification flag set, so a removal that matched nothing
             // never clears it.
             this.TaskModified = this.TaskModified || count > 0;

@@ -121,8 +121,9 @@ namespace DalnoVan.Explorer
                         ret = _ascending ? lhsString.CompareTo(rhsString) : rhsString.CompareTo(lhsString);
                         break;
                     case COLUMN_TYPE.NUMBER:
-                        double lhsDouble = lhs.SubItems.Count > _columnIndex ? Convert.ToDouble(lhs.SubItems[_columnIndex].Text) : Double.MinValue;
-                        double rhsDouble = rhs.SubItems.Count > _columnIndex ? Convert.ToDouble(rhs.SubItems[_columnIndex].Text) : Double.MinValue;
+                        // A missing or empty cell sorts as the smallest number.
+                        double lhsDouble = lhs.SubItems.Count > _columnIndex && lhs.SubItems[_columnIndex].Text.Length > 0 ? Convert.ToDouble(lhs.SubItems[_columnIndex].Text) : Double.MinValue;
+                        double rhsDouble = rhs.SubItems.Count > _columnIndex && rhs.SubItems[_columnIndex].Text.Length > 0 ? Convert.ToDouble(rhs.SubItems[_columnIndex].Text) : Double.MinValue;
                         ret = _ascending ? lhsDouble.CompareTo(rhsDouble) : rhsDouble.CompareTo(lhsDouble);
                         break;
                     case COLUMN_TYPE.BOOLEAN:
@@ -424,21 +425,19 @@ namespace DalnoVan.Explorer
                         this.SetTreeNodeState(e.Node, info.CheckBoxState, false);
                         this.UpdateExchangeVssTreeNodes(e.Node);
 
-                        // Selecting the node raises AfterSelect, which rebuilds the list, so the
-                        // list items only need updating by hand when the node is already selected.
+                        // Selecting the node raises AfterSelect, which lists its children. Children
+                        // loaded before take their state from the stores there, so the node's new
+                        // state is passed to the listed items by hand.
                         if (!e.Node.IsSelected)
                         {
                             e.Node.TreeView.SelectedNode = e.Node;
                         }
-                        else
+                        foreach (ListViewItem listItem in this.filesView.Items)
                         {
-                            foreach (ListViewItem listItem in this.filesView.Items)
+                            DalnoVan.Plugins.Common.PluginBackupItem lvInfo = listItem.Tag as DalnoVan.Plugins.Common.PluginBackupItem;
+                            if (lvInfo != null)
                             {
-                                DalnoVan.Plugins.Common.PluginBackupItem lvInfo = listItem.Tag as DalnoVan.Plugins.Common.PluginBackupItem;
-                                if (lvInfo != null)
-                                {
-                                    this.SetExchangeLvItemState(listItem, lvInfo, info.CheckBoxState);
-                                }
+                                this.SetExchangeLvItemState(listItem, lvInfo, info.CheckBoxState);
                             }
                         }
                     }

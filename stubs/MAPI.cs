@@ -421,7 +421,8 @@ namespace DalnoVan.Plugins.MAPI
             string name = PluginData.Name(element);
             item.FullIDPath = ((MAPIBaseNode)parent.Tag).FullIDPath + name + "\\";
             item.TreeParent = parent;
-            item.IsBackupable = PluginData.Backupable(element);
+            // A mailbox that cannot be opened cannot be backed up either (the explorer lists it disabled).
+            item.IsBackupable = PluginData.Backupable(element) && element.Attribute("error") == null;
             TreeNode node = new TreeNode(name) { Tag = item };
 
             MAPIMessageNode message = item as MAPIMessageNode;
