@@ -129,12 +129,12 @@ namespace DalnoVan.Explorer
 						break;
 					}
 					// The exact-match test above uses the raw path. Only the ancestor test uses
-					// the normalized form.
-					treeFolder = DirectoryHelper.Normalize(treeFolder);
+					// the normalized form, ending with a separator so that C:\A does not take C:\AB.
+					treeFolder = DirectoryHelper.Normalize(treeFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
 					//If specified folder is a child of the currently selected folder,
 					//then we need to walk through the child nodes.
-					if ((path.IndexOf(treeFolder) > -1) || treeFolder.StartsWith(":"))
+					if (path.StartsWith(treeFolder) || treeFolder.StartsWith(":"))
 					{
 						childNode.Expand();
 						DrillTree(childNode.Nodes, path, ref folderFound);

@@ -83,11 +83,14 @@ public class FileSystemTests
     {
         using (Harness h = new Harness())
         {
-            string outlook = Path.Combine(h.Root, "local", "Microsoft", "Outlook");
-            Directory.CreateDirectory(outlook);
+            h.Start();
+            Assert.DoesNotContain("Microsoft Outlook", Names(h.Tree.Nodes[0]));
+            Assert.DoesNotContain("Outlook Express", Names(h.Tree.Nodes[0]));
+            Directory.CreateDirectory(Path.Combine(h.Root, "local", "Microsoft", "Outlook"));
+            Directory.CreateDirectory(Path.Combine(h.Root, "local", "Identities", "{1}", "Microsoft", "Outlook Express"));
             h.Start();
             Assert.Contains("Microsoft Outlook", Names(h.Tree.Nodes[0]));
-            Assert.DoesNotContain("Outlook Express", Names(h.Tree.Nodes[0]));
+            Assert.Contains("Outlook Express", Names(h.Tree.Nodes[0]));
         }
     }
 
@@ -179,6 +182,24 @@ public class FileSystemTests
 
             h.Explorer.GoToFolder("");
             Assert.Same(h.Tree.Nodes[0], h.Tree.SelectedNode);
+        }
+    }
+
+    [Fact]
+    public void TheHistoryKeepsTheLastTwentyFolders()
+    {
+        using (Harness h = new Harness())
+        {
+            for (int i = 0; i < 22; i++)
+                Directory.CreateDirectory(Path.Combine(h.Desktop, "F" + i));
+            h.Start();
+            for (int i = 0; i < 22; i++)
+                h.Explorer.GoToFolder(Path.Combine(h.Desktop, "F" + i));
+            int steps = 0;
+            for (; h.Explorer.CanGoBack; steps++)
+                h.Explorer.GoBack();
+            Assert.Equal(19, steps);
+            Assert.Equal(Path.Combine(h.Desktop, "F2"), h.Explorer.CurrentPath);
         }
     }
 

@@ -371,6 +371,30 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
+    public void RefreshingAServerNodeReadsItsItemsAgain()
+    {
+        string data = "<backup-data>" + Body(Legacy) + Body(Sql) + Body(Mapi) + "</backup-data>";
+        Host(data, exchange: true, mapi: true);
+        h.Start();
+        h.Node("Mailboxes", "EX1").Expand();
+        h.Select(Store1);
+        h.Select(In("Admin"));
+        h.Select("Exchange", "IS", "SG1");
+        File.WriteAllText(h.DataFile, data.Replace("<storagegroup name='SG2'>", "<storagegroup name='SG3'/><storagegroup name='SG2'>")
+            .Replace("<database name='Sales'", "<database name='HR'/><database name='Sales'").Replace("<folder name='Sent'/>", "<folder name='Notes'/>"));
+
+        E.RefreshSelected();
+        Assert.Same(h.Node("Exchange"), h.Tree.SelectedNode);
+        Is(Texts(h.Node("Exchange", "IS").Nodes), "SG1", "SG3", "SG2");
+        h.Select("SQL01\\PROD");
+        E.RefreshSelected();
+        Is(h.Rows(), "master", "HR", "Sales", "tempdb");
+        h.Select(In("Admin"));
+        E.RefreshSelected();
+        Is(h.Rows(), "Inbox", "Notes");
+    }
+
+    [Fact]
     public void SelectingAServerNodeReportsWhetherItsViewCanBeRefreshed()
     {
         Host("<backup-data>" + Body(Legacy) + Body(Sql) + "<systemstate/>" + Body(Mapi) + "</backup-data>", exchange: true, mapi: true);
