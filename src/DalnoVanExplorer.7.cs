@@ -568,8 +568,8 @@ namespace DalnoVan.Explorer
                         this.AddPathToHistory(Item.Path);
                 }
 
-                // The boolean passed to OnRefreshStatusUpdated is true for folder and SQL views and false for the
-                // Exchange, system state and MAPI views.
+                // The boolean passed to OnRefreshStatusUpdated is true for folder and SQL views and
+                // false for the Exchange, system state and MAPI views.
                 if (OnRefreshStatusUpdated != null)
                     OnRefreshStatusUpdated(this, true);
             }
