@@ -373,7 +373,7 @@ namespace DalnoVan.Explorer
 				while (enum2.MoveNext())
 				{
 					CShItem item2 = (CShItem) enum2.Current;
-					if (!HideThisFolder(item2))
+					if (!HideThisItem(item2))
 					{
 						items.Add(item2);
 					}

@@ -64,11 +64,16 @@ public class FileSystemTests
             Assert.DoesNotContain(".secret", h.Rows());
 
             h.Explorer.ShowHiddenFolders = true;
+            h.Start();
+            Assert.Equal(new[] { CShItem.strMyComputer, ".hidden", "Notes" }, Names(h.Tree.Nodes[0]));
+            Assert.DoesNotContain(".secret", h.Rows());
+
+            h.Explorer.ShowHiddenFolders = false;
             Singleton<ClientSettingsEngine>.Instance.Settings.ShowHiddenFiles = true;
             try
             {
                 h.Start();
-                Assert.Equal(new[] { CShItem.strMyComputer, ".hidden", "Notes" }, Names(h.Tree.Nodes[0]));
+                Assert.DoesNotContain(".hidden", Names(h.Tree.Nodes[0]));
                 Assert.Contains(".secret", h.Rows());
             }
             finally
