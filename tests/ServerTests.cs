@@ -371,6 +371,17 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
+    public void MailboxRootThatCannotBeReadIsShownWithTheErrorAndLogged()
+    {
+        Host("<backup-data><mapi name='Mailboxes' error='No profile.'/></backup-data>", mapi: true);
+        h.Start();
+        TreeNode root = h.Node("Mailboxes");
+        Assert.Equal(PluginConstants.MAPIImgIndexes[(int)PluginImages.Error_MessageClassGroup], root.ImageIndex);
+        Assert.Equal("MSExchangeWarn: GetBackupItems for MS Exchange folder level failed", h.Logs.First());
+        Assert.Contains("Warning: _LoadContents failed when expanding 'Mailboxes' node", h.Logs);
+    }
+
+    [Fact]
     public void RefreshingAServerNodeReadsItsItemsAgain()
     {
         string data = "<backup-data>" + Body(Legacy) + Body(Sql) + Body(Mapi) + "</backup-data>";
