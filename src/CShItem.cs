@@ -16,6 +16,7 @@ namespace DalnoVan.Explorer
     {
         private const string MY_COMPUTER_UID = "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}";
         private const string NETWORK_UID = "::{F02C1A0D-BE21-4350-88B0-7367FC96EF3C}";
+        private static readonly string DESKTOP_PATH = "::{" + ShellDll.DesktopGUID + "}";
 
         private FileSystemInfo info;
         private ArrayList directories;
@@ -26,7 +27,7 @@ namespace DalnoVan.Explorer
             switch (folder)
             {
                 case ShellDll.CSIDL.DESKTOP:
-                    InitVirtual("::{" + ShellDll.DesktopGUID + "}", "Desktop");
+                    InitVirtual(DESKTOP_PATH, "Desktop");
                     break;
                 case ShellDll.CSIDL.DRIVES:
                     InitVirtual(MY_COMPUTER_UID, strMyComputer);
@@ -134,9 +135,9 @@ namespace DalnoVan.Explorer
             return items;
         }
 
-        private bool IsDesktop
+        internal bool IsDesktop
         {
-            get { return Path == "::{" + ShellDll.DesktopGUID + "}"; }
+            get { return Path == DESKTOP_PATH; }
         }
 
         private static DirectoryInfo DesktopFolder()

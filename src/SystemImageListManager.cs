@@ -54,7 +54,7 @@ namespace DalnoVan.Explorer
         public int GetIconIndex(ref CShItem item, bool openIcon, bool selectedIcon, bool overlayIcon)
         {
             IconKind kind;
-            if (item.Path.StartsWith("::{" + ShellDll.DesktopGUID))
+            if (item.IsDesktop)
                 kind = IconKind.Desktop;
             else if (!item.IsFileSystem)
                 kind = IconKind.MyComputer;

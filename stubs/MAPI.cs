@@ -425,6 +425,8 @@ namespace DalnoVan.Plugins.MAPI
             item.IsBackupable = PluginData.Backupable(element) && element.Attribute("error") == null;
             TreeNode node = new TreeNode(name) { Tag = item };
 
+            // A placeholder child gives the node its expand box until its level is loaded; a
+            // mailbox waits with one null entry in ChildCollection instead.
             MAPIMessageNode message = item as MAPIMessageNode;
             if (item is MAPIMailboxNode)
                 item.ResetChildCollection();
@@ -432,10 +434,11 @@ namespace DalnoVan.Plugins.MAPI
             {
                 foreach (XElement attachment in element.Elements("attachment"))
                     message.ChildNodes.Add(CreateNode(attachment, node));
+                if (message.AttachmentsCount > 0)
+                    new MAPIDummyNode().AddNode(node, false);
             }
-            if (item is MAPIAttachmentNode || item is MAPIMailboxNode || (message != null && message.AttachmentsCount == 0))
-                return node;
-            new MAPIDummyNode().AddNode(node, false);
+            else if (!(item is MAPIAttachmentNode))
+                new MAPIDummyNode().AddNode(node, false);
             return node;
         }
     }
