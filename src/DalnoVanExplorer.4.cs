@@ -427,9 +427,7 @@ namespace DalnoVan.Explorer
 							}
 						}
 						lvItem.SubItems.Add(cItem.TypeName);
-						// This tests the parent being listed, not the child, so every entry
-						// directly under a disk shows blank dates.
-						if (item.IsDisk)
+						if (cItem.IsDisk)
 						{
 							lvItem.SubItems.Add("");
 						}
@@ -437,7 +435,7 @@ namespace DalnoVan.Explorer
 						{
 							lvItem.SubItems.Add(cItem.CreationTime.ToString());
 						}
-						if (item.IsDisk)
+						if (cItem.IsDisk)
 						{
 							lvItem.SubItems.Add("");
 						}

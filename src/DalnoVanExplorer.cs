@@ -881,6 +881,7 @@ namespace DalnoVan.Explorer
 
             this.URL.Items.Insert(0, folderPath);
             this.URL.SelectedIndex = 0;
+            this.URL.Text = folderPath;
         }
     }
 }

@@ -46,6 +46,12 @@ public class FileSystemTests
             Assert.True(h.Tree.Nodes[0].IsExpanded);
             Assert.Equal(new[] { CShItem.strMyComputer, "Projects" }, Names(h.Tree.Nodes[0]));
             Assert.Contains("/", Names(h.Node("Desktop", CShItem.strMyComputer)));
+
+            h.Select("Desktop", CShItem.strMyComputer);
+            Assert.Equal(new[] { "", "" }, new[] { h.Row("/").SubItems[3].Text, h.Row("/").SubItems[4].Text });
+            h.Select("Desktop", CShItem.strMyComputer, "/");
+            Assert.Equal(Directory.GetCreationTime("/usr").ToString(), h.Row("usr").SubItems[3].Text);
+            Assert.Equal(Directory.GetLastWriteTime("/usr").ToString(), h.Row("usr").SubItems[4].Text);
         }
     }
 
@@ -166,6 +172,7 @@ public class FileSystemTests
             Assert.Equal(docs, ((CShItem)h.Tree.SelectedNode.Tag).Path);
             h.Explorer.GoToFolder(code);
             Assert.Equal(code, ((CShItem)h.Tree.SelectedNode.Tag).Path);
+            Assert.Equal(code, h.Explorer.URL.Text);
             Assert.True(historyChanges > 0);
             Assert.True(h.Explorer.CanGoBack);
             Assert.False(h.Explorer.CanGoForward);
