@@ -267,7 +267,7 @@ namespace DalnoVan.Explorer
                 // adjust.
                 if (parent == null)
                     return;
-                else if (parent.Nodes.Count == 1 || ((MAPIBaseNode)parent.Tag).ChildCollection.Count == 1)
+                else if (parent.Nodes.Count == 1 && ((MAPIBaseNode)parent.Tag).ChildCollection.Count <= 1)
                     return;
 
                 MAPIBaseNode mbn = (MAPIBaseNode)node.Tag;

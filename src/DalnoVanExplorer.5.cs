@@ -377,10 +377,11 @@ namespace DalnoVan.Explorer
                 string nodePath = ((PluginBackupItem)parentNode.Tag).FullPath;
                 // When every sibling is checked, all entries under the parent path are replaced by
                 // the parent itself, and the same test then runs one level higher. This stops at
-                // the root, which is stored as a single entry.
+                // the root, which cannot be ticked: the entries of its other children stay, and the
+                // child is stored as a single entry.
                 for (int i = childrenCount - 1; i > -1; i--)
                 {
-                    if (((string)m_ExchangeStoreResources[i]).StartsWith(nodePath))
+                    if (parentNode.Parent != null && (((string)m_ExchangeStoreResources[i]).StartsWith(nodePath + "\\") || (string)m_ExchangeStoreResources[i] == nodePath))
                     {
                         m_ExchangeStoreResources.RemoveAt(i);
                         TaskModified = true;
@@ -710,7 +711,7 @@ namespace DalnoVan.Explorer
 
             for (int i = m_SqlServerResources.Count - 1; i >= 0; i--)
             {
-                if (m_SqlServerResources[i].ToString().StartsWith(pathToDelete))
+                if (m_SqlServerResources[i].ToString().StartsWith(pathToDelete + "\\") || m_SqlServerResources[i].ToString() == pathToDelete)
                 {
                     m_SqlServerResources.RemoveAt(i);
                 }
@@ -743,7 +744,7 @@ namespace DalnoVan.Explorer
             {
                 // The trailing separator limits the purge to true descendants of the parent
                 // folder.
-                string strItem = parentObj.Path + Path.DirectorySeparatorChar;
+                string strItem = parentObj.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                 childrenCount = m_Resources.Count;
                 for (int i = childrenCount - 1; i > -1; i--)

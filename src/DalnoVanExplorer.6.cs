@@ -316,8 +316,8 @@ namespace DalnoVan.Explorer
                 CheckBoxStates state = CheckBoxStates.Checked;
                 // Counts only fully Checked children. A child in the partial state makes the
                 // parent partial, not checked. For example, 2 of 3 checked gives ChildrenModified,
-                // and 0 of 3 gives Unchecked.
-                if (checkCounter == 0)
+                // and 0 of 3 with none partial gives Unchecked.
+                if (item.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Unchecked || child.CheckBoxState == CheckBoxStates.None))
                     state = CheckBoxStates.Unchecked;
                 else if (checkCounter != item.Children.Count)
                     state = CheckBoxStates.ChildrenModified;

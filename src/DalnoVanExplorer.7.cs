@@ -755,12 +755,16 @@ namespace DalnoVan.Explorer
                 // The shortcut is resolved to its target file. The view then moves to the target's
                 // folder and selects the file there.
                 ShellShortcut link = new ShellShortcut(csh.Path);
-                // If the link could not be loaded, GetLinkPath returns an empty string and
-                // FileInfo throws an ArgumentException.
-                FileInfo fi = new FileInfo(link.GetLinkPath());
+                string linkPath = link.GetLinkPath();
                 link.Dispose();
-                this.GoToFolder(fi.Directory.FullName);
-                this.GoToFile(fi.Name);
+                // If the link could not be loaded, GetLinkPath returns an empty string and the
+                // shortcut is not followed.
+                if (linkPath.Length > 0)
+                {
+                    FileInfo fi = new FileInfo(linkPath);
+                    this.GoToFolder(fi.Directory.FullName);
+                    this.GoToFile(fi.Name);
+                }
             }
             else
             {

@@ -563,7 +563,7 @@ namespace DalnoVan.Explorer
                                                ColumnHeaderCreationDate,
                                                ColumnHeaderModifyDate
                                            });
-            filesView.ContextMenu = TreeViewContextPopup;
+            filesView.ContextMenu = ListViewContextPopup;
             filesView.Dock = DockStyle.Fill;
             filesView.Location = new Point(0, 0);
             filesView.MultiSelect = false;
@@ -723,15 +723,15 @@ namespace DalnoVan.Explorer
         public void GoToFolder(string path)
         {
             // Paths starting with ":" are shell namespace names, such as the "::{...}" constants
-            // above. They are looked up only among the children of the selected node, and each
-            // child's Tag is cast to CShItem.
+            // above. They are looked up only among the children of the selected node that hold a
+            // shell item.
             if (path.StartsWith(":"))
             {
                 TreeNodeCollection nodes = folderView.SelectedNode.Nodes;
                 int nodesCount = nodes.Count;
                 for (int i = 0; i < nodesCount; i++)
                 {
-                    if (((CShItem) nodes[i].Tag).Path == path)
+                    if (nodes[i].Tag is CShItem && ((CShItem) nodes[i].Tag).Path == path)
                     {
                         folderView.SelectedNode = nodes[i];
                         break;
@@ -803,8 +803,8 @@ namespace DalnoVan.Explorer
 
         public void ClearHistory()
         {
-            BrowseHistoryIndex = 0;
             this.browseHistory = new List<string>();
+            BrowseHistoryIndex = 0;
         }
 
         protected void Localize()

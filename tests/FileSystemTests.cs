@@ -159,7 +159,7 @@ public class FileSystemTests
     [Fact]
     public void NavigatesToFoldersAndThroughTheHistory()
     {
-        using (Harness h = new Harness())
+        using (Harness h = new Harness("<backup-data><exchangevss name='Writer'><storagegroup name='SG1'/></exchangevss></backup-data>", exchange: true))
         {
             string projects = MakeTree(h);
             string docs = Path.Combine(projects, "Docs");
@@ -194,6 +194,12 @@ public class FileSystemTests
 
             h.Explorer.GoToFolder("");
             Assert.Same(h.Tree.Nodes[0], h.Tree.SelectedNode);
+            TreeNode myComputer = h.Node("Desktop", CShItem.strMyComputer);
+            h.Explorer.GoToFolder(((CShItem)myComputer.Tag).Path);
+            Assert.Same(myComputer, h.Tree.SelectedNode);
+            TreeNode writer = h.Select("Writer"); // its only child is the untagged placeholder
+            h.Explorer.GoToFolder(((CShItem)myComputer.Tag).Path);
+            Assert.Same(writer, h.Tree.SelectedNode);
         }
     }
 

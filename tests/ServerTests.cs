@@ -155,14 +155,15 @@ public class ServerTests : IDisposable
     {
         Host(Legacy, exchange: true);
         h.Start();
+        h.Node("Exchange", "SRS").Checked = true;
         h.Node("Exchange", "IS", "SG1").Checked = true;
         h.Select("Exchange", "IS");
         h.DoubleClick("SG2");
-        Is(Exch(), "Exchange\\IS");
+        Is(Exch(), "Exchange\\SRS", "Exchange\\IS"); // the root is never stored, so its ticked children stay
         Assert.Equal(CheckBoxStates.Checked, State(h.Node("Exchange", "IS")));
         Is(Images(), 2, 2);
         h.Node("Exchange", "IS", "SG1").Checked = true;
-        Is(Exch(), "Exchange\\IS\\SG2");
+        Is(Exch(), "Exchange\\SRS", "Exchange\\IS\\SG2");
         Is(Images(), 1, 2);
     }
 
