@@ -87,8 +87,8 @@ namespace DalnoVan.Common.Manager
 namespace DalnoVan.Plugins.Common
 {
     /// <summary>
-    /// Item types of the plugins. Names of several generations share one value (see
-    /// shared/design.md), so each node class reaches a case in every switch it passes.
+    /// Item types of the plugins. Names of several generations share one value, so each node
+    /// class reaches a case in every switch it passes.
     /// </summary>
     public enum PluginBackupItemType
     {

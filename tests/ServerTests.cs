@@ -13,7 +13,7 @@ using DalnoVan.Resources.Constants.Language;
 using DalnoVan.Utils.Common;
 using Xunit;
 
-/// <summary>The server jobs of issue 7 driven through the control as the host joins it, then the rules they rest on.</summary>
+/// <summary>The server jobs driven through the control as the host joins it, then the rules they rest on.</summary>
 public class ServerTests : IDisposable
 {
     const string Vss = "<backup-data><exchangevss name='Writer'><storagegroup name='SG1'><database name='DB1'/><database name='DB2'/>"
