@@ -145,7 +145,7 @@ namespace DalnoVan.Explorer
         /// <summary>
         /// Starts in the signaled state, so the first wait on it returns immediately.
         /// </summary>
-        private static System.Threading.ManualResetEvent Event1 = new System.Threading.ManualResetEvent(true);
+        private static System.Threading.ManualResetEvent itemIconsLoaded = new System.Threading.ManualResetEvent(true);
 
         #endregion
 
@@ -312,8 +312,8 @@ namespace DalnoVan.Explorer
                 {
                     // System state is backed up through NTBackup, so if that tool is missing the
                     // tick is refused before anything is scheduled.
-                    SystemStateBackend ssb = new SystemStateBackend();
-                    if (!ssb.IsNTBackupPresent())
+                    SystemStateBackend systemStateBackend = new SystemStateBackend();
+                    if (!systemStateBackend.IsNTBackupPresent())
                     {
                         MessageDialogs.ShowInformationMessage(Language.ResourceStrings.GetString("NTBACKUP_NOTEXIST"), true);
                         e.Cancel = true;
@@ -532,11 +532,11 @@ namespace DalnoVan.Explorer
                 if ((e.Node.Nodes.Count == 1) && (e.Node.Nodes[0].Text.Equals(" : ")))
                 {
                     e.Node.Nodes.Clear();
-                    ArrayList exchildFolders = Item.GetDirectories(false, isHomeProfile);
+                    ArrayList childFolders = Item.GetDirectories(false, isHomeProfile);
 
-                    if (exchildFolders.Count > 0)
+                    if (childFolders.Count > 0)
                     {
-                        this.BuildTree(exchildFolders, e.Node);
+                        this.BuildTree(childFolders, e.Node);
                         if (this.GetDesktopNode() != null && Item.Path == ((CShItem)this.GetDesktopNode().Tag).Path)
                         {
                             // The special folders are re-added whenever the desktop's placeholder
@@ -890,9 +890,9 @@ namespace DalnoVan.Explorer
         }
         #endregion
 
-        #region SQLServerType Class
+        #region SQLDbServer Class
         /// <summary>
-        /// Custom SQLServerType holding the SQL SERVER backend whose databases are listed.
+        /// Custom SQLDbServer holding the SQL SERVER backend whose databases are listed.
         /// </summary>
         private class SQLDbServer : DalnoVan.Plugins.Common.PluginBackupItem
         {

@@ -26,8 +26,8 @@ namespace DalnoVan.Explorer
 	{
 		private void StartUpDirectoryChanged()
 		{
-			DalnoVan.Plugins.SQLServer.SQLServerBackend s;
-			System.Windows.Forms.TreeNode d;
+			DalnoVan.Plugins.SQLServer.SQLServerBackend sqlServerBackend;
+			System.Windows.Forms.TreeNode sqlServerRoot;
 			if (ParentForm == null)
 			{
 				return;
@@ -124,17 +124,17 @@ namespace DalnoVan.Explorer
 				{
 					if (sqlServPlugin.SqlServerConfig.Active == true)
 					{
-						s = sqlServPlugin.SqlServerBackend;
-						d = s.GetBackupItems();
-						if (d != null)
+						sqlServerBackend = sqlServPlugin.SqlServerBackend;
+						sqlServerRoot = sqlServerBackend.GetBackupItems();
+						if (sqlServerRoot != null)
 						{
-							folderView.Nodes.Add(d);
-							SetSQLImages(d);
+							folderView.Nodes.Add(sqlServerRoot);
+							SetSQLImages(sqlServerRoot);
 							// Roots are keyed by display text; a second server with the same text
 							// makes Add throw.
-							SqlServerRootList.Add(d.Text, d);
-							SqlServerRootList[d.Text].Expand();
-							SetSQLNodeState(SqlServerRootList[d.Text], DalnoVan.Utils.Common.CheckBoxStates.None, m_forceResourcesRefresh);
+							SqlServerRootList.Add(sqlServerRoot.Text, sqlServerRoot);
+							SqlServerRootList[sqlServerRoot.Text].Expand();
+							SetSQLNodeState(SqlServerRootList[sqlServerRoot.Text], DalnoVan.Utils.Common.CheckBoxStates.None, m_forceResourcesRefresh);
 						}
 					}
 				}
@@ -204,7 +204,7 @@ namespace DalnoVan.Explorer
 			}
 			// Signals that every item now has its icon; DisplayItemChilds waits on this before it
 			// clears and refills the list.
-			Event1.Set();
+			itemIconsLoaded.Set();
 		}
 		
 		private DalnoVan.Utils.Common.CheckBoxStates SetCheckBoxStates(CShItem cItem)
@@ -286,7 +286,7 @@ namespace DalnoVan.Explorer
 			// state is stored as CheckedDisabled and Unchecked as UncheckedDisabled, so
 			// cItem.CheckBoxState always matches the image.
 			bool resourceProcessible = IsResourceProcessible(cItem);
-			int num = 0;
+			int imageIndex = 0;
 			DalnoVan.Utils.Common.CheckBoxStates num2 = checkBoxState;
 			if (num2 != DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
 			{
@@ -296,11 +296,11 @@ namespace DalnoVan.Explorer
 					{
 						if (resourceProcessible)
 						{
-							num = 3;
+							imageIndex = 3;
 						}
 						else
 						{
-							num = 5;
+							imageIndex = 5;
 							checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled;
 						}
 					}
@@ -309,11 +309,11 @@ namespace DalnoVan.Explorer
 				{
 					if (resourceProcessible)
 					{
-						num = 2;
+						imageIndex = 2;
 					}
 					else
 					{
-						num = 5;
+						imageIndex = 5;
 						checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled;
 					}
 				}
@@ -322,16 +322,16 @@ namespace DalnoVan.Explorer
 			{
 				if (resourceProcessible)
 				{
-					num = 1;
+					imageIndex = 1;
 				}
 				else
 				{
-					num = 4;
+					imageIndex = 4;
 					checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled;
 				}
 			}
 			cItem.CheckBoxState = checkBoxState;
-			listItem.StateImageIndex = num;
+			listItem.StateImageIndex = imageIndex;
 		}
 		
 		private void UpdateChildItemsState()
@@ -372,10 +372,10 @@ namespace DalnoVan.Explorer
 				System.Collections.IEnumerator enum2 = item.GetItems(false, isHomeProfile).GetEnumerator();
 				while (enum2.MoveNext())
 				{
-					CShItem item2 = (CShItem) enum2.Current;
-					if (!HideThisItem(item2))
+					CShItem file = (CShItem) enum2.Current;
+					if (!HideThisItem(file))
 					{
-						items.Add(item2);
+						items.Add(file);
 					}
 				}
 				System.Collections.IEnumerator enum3 = item.GetDirectories(false, isHomeProfile).GetEnumerator();
@@ -397,10 +397,10 @@ namespace DalnoVan.Explorer
 				{
 					items.Sort(new ItemSorter(ItemSorter.SortCriteria.Name, ItemSorter.SortDirection.Ascending));
 				}
-				// Blocks until the previous DoLoadLv has signalled Event1, so the list is not
-				// cleared while icons are still being assigned to its items. DoLoadLv at the end
-				// of this method sets it again for the next call.
-				Event1.WaitOne();
+				// Blocks until the previous DoLoadLv has signalled itemIconsLoaded, so the list is
+				// not cleared while icons are still being assigned to its items. DoLoadLv at the
+				// end of this method sets it again for the next call.
+				itemIconsLoaded.WaitOne();
 				filesView.Items.Clear();
 				System.Collections.IEnumerator enum4 = items.GetEnumerator();
 				while (enum4.MoveNext())
@@ -810,9 +810,9 @@ namespace DalnoVan.Explorer
 				}
 				else
 				{
-					foreach (System.Windows.Forms.TreeNode childNode2 in folderView.SelectedNode.Nodes)
+					foreach (System.Windows.Forms.TreeNode childNode in folderView.SelectedNode.Nodes)
 					{
-						AddExchangeListViewItem(childNode2, ((DalnoVan.Plugins.Common.PluginBackupItem)folderView.SelectedNode.Tag).CheckBoxState);
+						AddExchangeListViewItem(childNode, ((DalnoVan.Plugins.Common.PluginBackupItem)folderView.SelectedNode.Tag).CheckBoxState);
 					}
 				}
 			}
@@ -885,7 +885,7 @@ namespace DalnoVan.Explorer
 					_AddHeaderColumn(columnItemsTotalCount);
 					_AddHeaderColumn(columnSubfoldersCount);
 					_AddHeaderColumn(columnMessagesCount);
-					_AddHeaderColumn(columnAttachmtensCount);
+					_AddHeaderColumn(columnAttachmentsCount);
 					break;
 				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMessageNode:
 					_AddHeaderColumn(ColumnHeaderSize);
@@ -946,17 +946,17 @@ namespace DalnoVan.Explorer
 				else
 				{
 					System.Collections.IEnumerable childItemsCollection = selectedNode.Nodes;
-					foreach (System.Windows.Forms.TreeNode child2 in childItemsCollection)
+					foreach (System.Windows.Forms.TreeNode child in childItemsCollection)
 					{
 						// Mailbox nodes that failed to load are listed as unchecked and disabled,
 						// whatever state they hold.
-						if (child2.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMailboxNode) && ((DalnoVan.Plugins.MAPI.MAPIMailboxNode)child2.Tag).IsErrorNode)
+						if (child.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMailboxNode) && ((DalnoVan.Plugins.MAPI.MAPIMailboxNode)child.Tag).IsErrorNode)
 						{
-							_AddMAPIListViewItem(child2, DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled);
+							_AddMAPIListViewItem(child, DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled);
 						}
 						else
 						{
-							_AddMAPIListViewItem(child2, ((DalnoVan.Plugins.MAPI.MAPIBaseNode)child2.Tag).CheckBoxState);
+							_AddMAPIListViewItem(child, ((DalnoVan.Plugins.MAPI.MAPIBaseNode)child.Tag).CheckBoxState);
 						}
 					}
 				}
@@ -977,9 +977,9 @@ namespace DalnoVan.Explorer
 				// serverName must be a key already added to SqlServerRootList when the tree was
 				// built.
 				DalnoVanExplorer.SQLDbServer sqlDbServer = (DalnoVanExplorer.SQLDbServer)SqlServerRootList[serverName].Tag;
-				foreach (DalnoVan.Plugins.SQLServer.SQLServerDatabase sQLDbServ in sqlDbServer.DbServer.Databases)
+				foreach (DalnoVan.Plugins.SQLServer.SQLServerDatabase database in sqlDbServer.DbServer.Databases)
 				{
-					AddSQLListViewItem(sQLDbServ, sqlDbServer.CheckBoxState);
+					AddSQLListViewItem(database, sqlDbServer.CheckBoxState);
 				}
 			}
 			finally

@@ -60,15 +60,15 @@ namespace DalnoVan.Explorer
             //exchange item explorer
             if (lvi.Tag is TreeNode) //TreeNode has this type
             {
-                TreeNode exchnageTreeNode = (TreeNode)lvi.Tag;
+                TreeNode pluginNode = (TreeNode)lvi.Tag;
                 // The kind is found by matching "SQL" or "EXCH" in the upper-cased type name. A
                 // MAPI type whose name holds either string would be taken by those branches first.
-                string strTagType = exchnageTreeNode.Tag.GetType().ToString().ToUpper(); //TreeNode.Tag has this type 
+                string strTagType = pluginNode.Tag.GetType().ToString().ToUpper(); //TreeNode.Tag has this type 
                 //SQL
                 if (strTagType.IndexOf("SQL") >= 0)
                 {
-                    RemoveSQLResourceToSchedule(this.folderView.SelectedNode, ((Plugins.Common.PluginBackupItem)exchnageTreeNode.Tag).FullPath);
-                    ((Plugins.SQLServer.SQLServerDatabase)exchnageTreeNode.Tag).CheckBoxState = CheckBoxStates.Unchecked;
+                    RemoveSQLResourceToSchedule(this.folderView.SelectedNode, ((Plugins.Common.PluginBackupItem)pluginNode.Tag).FullPath);
+                    ((Plugins.SQLServer.SQLServerDatabase)pluginNode.Tag).CheckBoxState = CheckBoxStates.Unchecked;
                     lvi.StateImageIndex = (int)CheckBoxStates.Unchecked;
 
                     return;
@@ -89,9 +89,9 @@ namespace DalnoVan.Explorer
                     this.SetExchangeParentTreeNodeStateRecursively(this.folderView.SelectedNode);
                     return;
                 }
-                else if (exchnageTreeNode.Tag.GetType().BaseType == typeof(Plugins.MAPI.MAPIBaseNode))
+                else if (pluginNode.Tag.GetType().BaseType == typeof(Plugins.MAPI.MAPIBaseNode))
                 {
-                    bool isFolderNode = (exchnageTreeNode.Tag is Plugins.MAPI.MAPIFolderNode);
+                    bool isFolderNode = (pluginNode.Tag is Plugins.MAPI.MAPIFolderNode);
                     this._RemoveMAPIResourceFromSchedule((TreeNode)lvi.Tag, isFolderNode, this.folderView.SelectedNode);
                     CheckBoxStates state = CheckBoxStates.Unchecked;
 
@@ -727,9 +727,9 @@ namespace DalnoVan.Explorer
 
                         interval[1] = DateTime.Now;
                         string diff = DalnoVan.Utils.Common.Helper.GetTimeInterval(interval[0], interval[1]);
-                        string msg4 = string.Format("_explorer_MAPIBeforeExpand; node.Text='{0}'; node.Nodes.Count={1}; diff='{2}'",
+                        string message = string.Format("_explorer_MAPIBeforeExpand; node.Text='{0}'; node.Nodes.Count={1}; diff='{2}'",
                             node.Text, node.Nodes.Count, diff);
-                        Trace.WriteLine(msg4);
+                        Trace.WriteLine(message);
 
                         // The flag is set only after loading has succeeded. Any exception above
                         // leaves it false and shows an error image instead.

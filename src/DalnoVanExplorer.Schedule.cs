@@ -176,23 +176,23 @@ namespace DalnoVan.Explorer
             return isResourceChildOfTopLevelResource;
         }
 
-        private bool IsRealParent(string parentCondidate, string resource)
+        private bool IsRealParent(string parentCandidate, string resource)
         {
             bool isRealParent = false;
             // The substring test alone would treat a stored name found inside a longer segment as
             // a parent; the segment comparison below narrows that. Only segment lengths are
             // compared, so the substring match above is what ties the names together.
-            if (resource.IndexOf(parentCondidate) >= 0)
+            if (resource.IndexOf(parentCandidate) >= 0)
             {
-                var directoryDevider = new[] { '\\', '/' };
-                var parentCondidateDirectories = parentCondidate.Split(directoryDevider, StringSplitOptions.RemoveEmptyEntries);
-                var resourceDirectories = resource.Split(directoryDevider, StringSplitOptions.RemoveEmptyEntries);
+                var directoryDivider = new[] { '\\', '/' };
+                var parentCandidateDirectories = parentCandidate.Split(directoryDivider, StringSplitOptions.RemoveEmptyEntries);
+                var resourceDirectories = resource.Split(directoryDivider, StringSplitOptions.RemoveEmptyEntries);
                 var isDirectoryNotEqual = false;
                 // This indexes resourceDirectories with the candidate's segment count; it assumes
                 // the resource has at least as many segments as the candidate.
-                for (var i = 0; i < parentCondidateDirectories.Length; i++)
+                for (var i = 0; i < parentCandidateDirectories.Length; i++)
                 {
-                    if (parentCondidateDirectories[i].Length != resourceDirectories[i].Length)
+                    if (parentCandidateDirectories[i].Length != resourceDirectories[i].Length)
                     {   
                         isDirectoryNotEqual = true;
                         break;
@@ -443,14 +443,14 @@ namespace DalnoVan.Explorer
             // the one being changed because its own state is about to flip.
             for (int i = dbList.Count, j = 0; j < i; j++)
             {
-                SQLServerDatabase dbEntry1 = (SQLServerDatabase)dbList[j];
+                SQLServerDatabase database = (SQLServerDatabase)dbList[j];
 
-                if (dbEntry1.FullPath != resource)
+                if (database.FullPath != resource)
                 {
                     // Databases that cannot be backed up count as satisfying both conditions, so
                     // they never block the parent from becoming fully checked or fully unchecked.
-                    allChildsChecked = allChildsChecked && (!dbEntry1.IsBackupable || dbEntry1.CheckBoxState == CheckBoxStates.Checked);
-                    allChildsUnchecked = allChildsUnchecked && (!dbEntry1.IsBackupable || dbEntry1.CheckBoxState == CheckBoxStates.CheckedByUserOnly);
+                    allChildsChecked = allChildsChecked && (!database.IsBackupable || database.CheckBoxState == CheckBoxStates.Checked);
+                    allChildsUnchecked = allChildsUnchecked && (!database.IsBackupable || database.CheckBoxState == CheckBoxStates.CheckedByUserOnly);
 
                     // Once both flags are false the result is a mixed selection, and further
                     // databases cannot change it.
@@ -650,12 +650,12 @@ namespace DalnoVan.Explorer
 
             for (int i = dbList.Count, j = 0; j < i; j++)
             {
-                SQLServerDatabase dbEntry1 = (SQLServerDatabase)dbList[j];
+                SQLServerDatabase database = (SQLServerDatabase)dbList[j];
 
-                if (dbEntry1.FullPath != resource)
+                if (database.FullPath != resource)
                 {
-                    allChildsChecked = allChildsChecked && (!dbEntry1.IsBackupable || dbEntry1.CheckBoxState == CheckBoxStates.Checked);
-                    allChildsUnchecked = allChildsUnchecked && (!dbEntry1.IsBackupable || dbEntry1.CheckBoxState == CheckBoxStates.CheckedByUserOnly);
+                    allChildsChecked = allChildsChecked && (!database.IsBackupable || database.CheckBoxState == CheckBoxStates.Checked);
+                    allChildsUnchecked = allChildsUnchecked && (!database.IsBackupable || database.CheckBoxState == CheckBoxStates.CheckedByUserOnly);
 
                     if (!allChildsChecked && !allChildsUnchecked)
                         break;
@@ -669,11 +669,11 @@ namespace DalnoVan.Explorer
                 // leaving out the one being unchecked.
                 DeleteAllSqlResourcesRelatedToSqlServer(resource);
 
-                foreach (SQLServerDatabase dbEntry1 in dbList)
+                foreach (SQLServerDatabase database in dbList)
                 {
-                    if (dbEntry1.IsBackupable && dbEntry1.FullPath != resource)
+                    if (database.IsBackupable && database.FullPath != resource)
                     {
-                        m_SqlServerResources.Add(dbEntry1.FullPath);
+                        m_SqlServerResources.Add(database.FullPath);
                     }
                 }
 
@@ -862,9 +862,9 @@ namespace DalnoVan.Explorer
                 if (nodeTag.DisplayName == CShItem.strMyComputer && treeNode.Parent != null
                     && ((CShItem)treeNode.Parent.Tag).Path == "::{" + ShellDll.DesktopGUID + "}")
                 {
-                    bool allItemsAreScheduled = (m_Resources.Count <= 0);
+                    bool noResourceIsScheduled = (m_Resources.Count <= 0);
 
-                    if (!allItemsAreScheduled)
+                    if (!noResourceIsScheduled)
                         SetTreeNodeState(treeNode, CheckBoxStates.CheckedByUserAndServer, false, true);
                     else
                         SetTreeNodeState(treeNode, CheckBoxStates.CheckedByUserOnly, false, true);
@@ -891,14 +891,14 @@ namespace DalnoVan.Explorer
                     // path item.
                     if (nodes[i].Text != " : ")
                     {
-                        string nodeTagPath2 = ((CShItem)nodes[i].Tag).Path;
-                        if (!nodeTagPath2.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                        string childPath = ((CShItem)nodes[i].Tag).Path;
+                        if (!childPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                         {
-                            nodeTagPath2 += Path.DirectorySeparatorChar;
+                            childPath += Path.DirectorySeparatorChar;
                         }
                         // Only the one child whose path is a prefix of the resource is followed,
                         // so the walk goes down a single branch.
-                        if (path.StartsWith(nodeTagPath2))
+                        if (path.StartsWith(childPath))
                         {
                             UpdateTreeNodeState(nodes[i], resource, addResource, isShortcut);
                             break;

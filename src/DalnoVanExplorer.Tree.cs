@@ -165,14 +165,14 @@ namespace DalnoVan.Explorer
 		/// Build the content of the Node tree. This will then be displayed in the
 		/// windows folder browser.
 		/// </summary>
-		/// <param name="L1"></param>
+		/// <param name="items"></param>
 		/// <param name="baseNode"></param>
-		private void BuildTree(ArrayList L1, TreeNode baseNode)
+		private void BuildTree(ArrayList items, TreeNode baseNode)
 		{
 			// Sorting before adding keeps siblings in CShItem order.
-			L1.Sort();
+			items.Sort();
 
-			foreach (CShItem myCSI in L1)
+			foreach (CShItem myCSI in items)
 			{
 				if (!myCSI.IsHidden || m_ShowHiddenFolders)
 				{
@@ -514,7 +514,7 @@ namespace DalnoVan.Explorer
 		{
 			string org;
 			TreeNode tempNode;
-			ESEDatabaseBackupInfo temp;
+			ESEDatabaseBackupInfo database;
 			PluginBackupItemType nodeType = ((PluginBackupItem)exchNode.Tag).Type;
 			switch (nodeType)
 			{
@@ -551,8 +551,8 @@ namespace DalnoVan.Explorer
 
 				case PluginBackupItemType.StoreDatabase:
 
-					temp = (ESEDatabaseBackupInfo)exchNode.Tag;
-					if (temp.IconIndex == 2)
+					database = (ESEDatabaseBackupInfo)exchNode.Tag;
+					if (database.IconIndex == 2)
 					{
 						exchNode.ImageIndex = PluginConstants.ExchImgIndexes[4];
 					}
@@ -660,7 +660,7 @@ namespace DalnoVan.Explorer
 					sqlNode.ImageIndex = PluginConstants.SQLServerImgIndexes[0];
 
 					string org = ((PluginBackupItem)sqlNode.Tag).FullPath;
-					SQLServerBackend ssii = (SQLServerBackend)sqlNode.Tag;
+					SQLServerBackend backend = (SQLServerBackend)sqlNode.Tag;
 
 					// As with Exchange storage groups, the database children are kept in the
 					// SQLDbServer tag and removed from the visible tree.
@@ -670,7 +670,7 @@ namespace DalnoVan.Explorer
 						SetSQLImage(childNode);
 					}
 
-					sqlNode.Tag = new SQLDbServer(ssii, org);
+					sqlNode.Tag = new SQLDbServer(backend, org);
 					sqlNode.Nodes.Clear();
 
 					break;
@@ -753,7 +753,7 @@ namespace DalnoVan.Explorer
 		{
 			if (objTreeNode == null || objTreeNode.Tag == null) return;
 
-			bool catchabItem = true;
+			bool backupable = true;
 
 			string objType = objTreeNode.Tag.GetType().ToString();
 			// Placeholder nodes can carry a bare object tag, and they take no check image.
@@ -771,7 +771,7 @@ namespace DalnoVan.Explorer
 
 				// A path that cannot be backed up, such as a shell namespace item or a path that
 				// does not exist, gets the non-interactive variant of each state.
-				catchabItem = this.IsResourceProcessible(objCShItem);
+				backupable = this.IsResourceProcessible(objCShItem);
 			}
 			else if (objType == "DalnoVan.Plugins.ExchangeServer.ESEBackupNodeTree")
 			{
@@ -785,19 +785,19 @@ namespace DalnoVan.Explorer
 				{
 					//even tho we still have to keep track of this, 
 					//it should not be treated as regular scheduled item
-					catchabItem = false;
+					backupable = false;
 				}
 			}
 			else if (objTreeNode.Tag is ExchangeVssItem)
 			{
-				catchabItem = (objTreeNode.Tag as ExchangeVssItem).IsBackupable;
+				backupable = (objTreeNode.Tag as ExchangeVssItem).IsBackupable;
 			}
 
 			int imgIndex = -1;
 			switch (eCheckBoxState)
 			{
 				case CheckBoxStates.CheckedStateMixChild:
-					if (catchabItem)
+					if (backupable)
 					{
 						if (objCShItem != null)
 							objCShItem.CheckBoxState = CheckBoxStates.CheckedStateMixChild;
@@ -811,7 +811,7 @@ namespace DalnoVan.Explorer
 					}
 					break;
 				case CheckBoxStates.Checked:
-					if (catchabItem)
+					if (backupable)
 					{
 						if (objCShItem != null)
 							objCShItem.CheckBoxState = CheckBoxStates.Checked;
@@ -825,7 +825,7 @@ namespace DalnoVan.Explorer
 					}
 					break;
 				case CheckBoxStates.CheckboxCheckeState:
-					if (catchabItem)
+					if (backupable)
 					{
 						if (objCShItem != null)
 							objCShItem.CheckBoxState = CheckBoxStates.CheckboxCheckeState;
@@ -970,7 +970,7 @@ namespace DalnoVan.Explorer
 			if (objParentTreeNode == null) return;
 
 			PluginBackupItem plugin = (PluginBackupItem)(objParentTreeNode.Tag);
-			bool allRsourceIsScheduled = true;
+			bool allResourceIsScheduled = true;
 			bool allResourceIsUnScheduled = true;
 			if (plugin == null) return;
 
@@ -992,14 +992,14 @@ namespace DalnoVan.Explorer
 			for (int i = 0; i < count; i++)
 			{
 				CheckBoxStates state = ((PluginBackupItem)(childNodes[i].Tag)).CheckBoxState;
-				allRsourceIsScheduled = allRsourceIsScheduled && (state == CheckBoxStates.Checked);
+				allResourceIsScheduled = allResourceIsScheduled && (state == CheckBoxStates.Checked);
 				allResourceIsUnScheduled = allResourceIsUnScheduled && (state == CheckBoxStates.Unchecked);
-				if (!allRsourceIsScheduled && !allResourceIsUnScheduled)
+				if (!allResourceIsScheduled && !allResourceIsUnScheduled)
 				{
 					break;
 				}
 			}
-			if (allRsourceIsScheduled)
+			if (allResourceIsScheduled)
 			{
 				// updateParent is true, so this call already walks up to the grandparent. The
 				// explicit call below walks the same chain a second time.
@@ -1020,15 +1020,15 @@ namespace DalnoVan.Explorer
 			}
 
 			// if the list view items belong to the plugins, refresh it by selecting the folder node
-			PluginBackupItem temp = null;
+			PluginBackupItem selectedItem = null;
 			// The selected node or its tag can be null or of another type. In that case the list
 			// refresh is skipped.
 			try
 			{
-				temp = (PluginBackupItem)(this.folderView.SelectedNode.Tag);
+				selectedItem = (PluginBackupItem)(this.folderView.SelectedNode.Tag);
 			}
 			catch { }
-			if (temp != null && temp.FullPath == plugin.FullPath)
+			if (selectedItem != null && selectedItem.FullPath == plugin.FullPath)
 				this.DisplayExchangeItems();
 		}
 

@@ -61,7 +61,7 @@ namespace DalnoVan.Explorer
         private ColumnHeader columnFoldersCount;
         private ColumnHeader columnSubfoldersCount;
         private ColumnHeader columnMessagesCount;
-        private ColumnHeader columnAttachmtensCount;
+        private ColumnHeader columnAttachmentsCount;
 
         private bool m_ShowContextMenu = true;
 
@@ -256,9 +256,9 @@ namespace DalnoVan.Explorer
 
                 // Setting the selection to null and back forces AfterSelect to fire again even
                 // though the node is unchanged, which repopulates the list view.
-                TreeNode node2 = folderView.SelectedNode;
+                TreeNode selectedNode = folderView.SelectedNode;
                 folderView.SelectedNode = null;
-                folderView.SelectedNode = node2;
+                folderView.SelectedNode = selectedNode;
                 if (nodeIsExpanded)
                 {
                     folderView.SelectedNode.Expand();
@@ -624,9 +624,9 @@ namespace DalnoVan.Explorer
             columnMessagesCount.TextAlign = HorizontalAlignment.Left;
             columnMessagesCount.Width = 100;
 
-            columnAttachmtensCount = new ColumnHeader();
-            columnAttachmtensCount.TextAlign = HorizontalAlignment.Left;
-            columnAttachmtensCount.Width = 100;
+            columnAttachmentsCount = new ColumnHeader();
+            columnAttachmentsCount.TextAlign = HorizontalAlignment.Left;
+            columnAttachmentsCount.Width = 100;
 
             Localize();
 
@@ -822,7 +822,7 @@ namespace DalnoVan.Explorer
             columnFoldersCount.Text = "Folders";
             columnSubfoldersCount.Text = "Subfolders";
             columnMessagesCount.Text = "Messages";
-            columnAttachmtensCount.Text = "Attachmtens";
+            columnAttachmentsCount.Text = "Attachmtens";
         }
 
         private void GoToFile(string fileName)
