@@ -763,7 +763,7 @@ namespace DalnoVan.Explorer
                     // can be counted.
                     if (checkBoxState == CheckBoxStates.None)
                     {
-                        checkBoxState = SetCheckBoxStates((CShItem)childItems[i]);
+                        checkBoxState = GetCheckBoxState((CShItem)childItems[i]);
                     }
 
                     // Disabled children are ignored. With checkForMyComputer set, My Computer is

@@ -231,10 +231,10 @@ namespace DalnoVan.Explorer
                         switch (Item.CheckBoxState)
                         {
                             case CheckBoxStates.Checked:
-                                this.RemoveResourceToSchedule(e.Node.Parent, e.Node, Item.Path, true, true);
+                                this.RemoveResourceFromSchedule(e.Node.Parent, e.Node, Item.Path, true, true);
                                 break;
                             case CheckBoxStates.ChildChecked:
-                                this.RemoveResourceToSchedule(e.Node.Parent, e.Node, Item.Path, false, true);
+                                this.RemoveResourceFromSchedule(e.Node.Parent, e.Node, Item.Path, false, true);
                                 break;
                             case CheckBoxStates.Unchecked:
                                 this.AddResourceToSchedule(e.Node.Parent, e.Node, Item.Path);
@@ -263,10 +263,10 @@ namespace DalnoVan.Explorer
                     switch (((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).CheckBoxState)
                     {
                         case CheckBoxStates.Checked:
-                            this.RemoveExchangeResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
+                            this.RemoveExchangeResourceFromSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
                             break;
                         case CheckBoxStates.ChildChecked:
-                            this.RemoveExchangeResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
+                            this.RemoveExchangeResourceFromSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
                             break;
                         case CheckBoxStates.Unchecked:
                             this.AddExchangeResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
@@ -288,10 +288,10 @@ namespace DalnoVan.Explorer
                     switch (((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).CheckBoxState)
                     {
                         case CheckBoxStates.Checked:
-                            this.RemoveSQLResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
+                            this.RemoveSQLResourceFromSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
                             break;
                         case CheckBoxStates.ChildChecked:
-                            this.RemoveSQLResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
+                            this.RemoveSQLResourceFromSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
                             break;
                         case CheckBoxStates.Unchecked:
                             this.AddSQLResourceToSchedule(e.Node.Parent, ((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
@@ -326,10 +326,10 @@ namespace DalnoVan.Explorer
                             this.AddSystemStateResourceToSchedule(((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).FullPath);
                             break;
                         case CheckBoxStates.Checked:
-                            this.RemoveSystemStateResourceToSchedule();
+                            this.RemoveSystemStateResourceFromSchedule();
                             break;
                         case CheckBoxStates.ChildChecked:
-                            this.RemoveSystemStateResourceToSchedule();
+                            this.RemoveSystemStateResourceFromSchedule();
                             break;
                         default:
                             break;

@@ -207,7 +207,7 @@ namespace DalnoVan.Explorer
 			itemIconsLoaded.Set();
 		}
 		
-		private DalnoVan.Utils.Common.CheckBoxStates SetCheckBoxStates(CShItem cItem)
+		private DalnoVan.Utils.Common.CheckBoxStates GetCheckBoxState(CShItem cItem)
 		{
 			DalnoVan.Utils.Common.CheckBoxStates checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Unchecked;
 			string path = cItem.Path;
@@ -275,7 +275,7 @@ namespace DalnoVan.Explorer
 			// work out its own state from the schedule.
 			if (!(treeItemState == DalnoVan.Utils.Common.CheckBoxStates.Checked | treeItemState == DalnoVan.Utils.Common.CheckBoxStates.Unchecked))
 			{
-				checkBoxState = SetCheckBoxStates(cItem);
+				checkBoxState = GetCheckBoxState(cItem);
 			}
 			else
 			{

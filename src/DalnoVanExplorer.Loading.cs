@@ -35,7 +35,7 @@ namespace DalnoVan.Explorer
             {
                 Plugins.SQLServer.SQLServerDatabase db = (Plugins.SQLServer.SQLServerDatabase) lvi.Tag;
 
-                RemoveSQLResourceToSchedule(folderView.SelectedNode, db.FullPath);
+                RemoveSQLResourceFromSchedule(folderView.SelectedNode, db.FullPath);
                 db.CheckBoxState = CheckBoxStates.Unchecked;
                 lvi.StateImageIndex = (int) CheckBoxStates.Unchecked;
                 return;
@@ -67,7 +67,7 @@ namespace DalnoVan.Explorer
                 //SQL
                 if (strTagType.IndexOf("SQL") >= 0)
                 {
-                    RemoveSQLResourceToSchedule(this.folderView.SelectedNode, ((Plugins.Common.PluginBackupItem)pluginNode.Tag).FullPath);
+                    RemoveSQLResourceFromSchedule(this.folderView.SelectedNode, ((Plugins.Common.PluginBackupItem)pluginNode.Tag).FullPath);
                     ((Plugins.SQLServer.SQLServerDatabase)pluginNode.Tag).CheckBoxState = CheckBoxStates.Unchecked;
                     lvi.StateImageIndex = (int)CheckBoxStates.Unchecked;
 
@@ -76,7 +76,7 @@ namespace DalnoVan.Explorer
                 //Exchange
                 else if (strTagType.IndexOf("EXCH") >= 0)
                 {
-                    RemoveExchangeResourceToSchedule(this.folderView.SelectedNode, 
+                    RemoveExchangeResourceFromSchedule(this.folderView.SelectedNode, 
                         ((Plugins.Common.PluginBackupItem)((TreeNode)lvi.Tag).Tag).FullPath);
 
                     this.filesView.BeginUpdate();
@@ -111,7 +111,7 @@ namespace DalnoVan.Explorer
                 // file is selected
                 if (File.Exists(filename))
                 {
-                    RemoveResourceToSchedule(this.folderView.SelectedNode, null, filename, true, true);
+                    RemoveResourceFromSchedule(this.folderView.SelectedNode, null, filename, true, true);
 
                     this.filesView.BeginUpdate();
                     item.CheckBoxState = CheckBoxStates.Unchecked;
@@ -139,11 +139,11 @@ namespace DalnoVan.Explorer
                     switch (item.CheckBoxState)
                     {
                         case CheckBoxStates.Checked:
-                            RemoveResourceToSchedule(this.folderView.SelectedNode, null, filename, true, true);
+                            RemoveResourceFromSchedule(this.folderView.SelectedNode, null, filename, true, true);
                             break;
                         
                         case CheckBoxStates.ChildrenModified:
-                            RemoveResourceToSchedule(this.folderView.SelectedNode, null, filename, false, true);
+                            RemoveResourceFromSchedule(this.folderView.SelectedNode, null, filename, false, true);
                             break;
                     }
 
@@ -178,7 +178,7 @@ namespace DalnoVan.Explorer
             switch (lvi.StateImageIndex)
             {
                 case (int) CheckBoxStates.Unchecked:
-                    AddListItemFromSchedule(lvi);
+                    AddListItemToSchedule(lvi);
                     break;
                 case (int) CheckBoxStates.Checked:
                 case 3:
@@ -410,13 +410,13 @@ namespace DalnoVan.Explorer
                         newNode.Nodes.Add(new TreeNode());
                     
                         this.SetExchangeImage(newNode);
-                        this.SetExchnageVssTreeNodeState(newNode, item);
+                        this.SetExchangeVssTreeNodeState(newNode, item);
                     }
                 }
             }
         }
 
-        private void SetExchnageVssTreeNodeState(TreeNode newNode, ExchangeVssItem item)
+        private void SetExchangeVssTreeNodeState(TreeNode newNode, ExchangeVssItem item)
         {
             CheckBoxStates state = this.GetExchangeCheckBoxState(item);
             this.SetTreeNodeState(newNode, state, false);
@@ -512,7 +512,7 @@ namespace DalnoVan.Explorer
                 if (item.CheckBoxState == CheckBoxStates.Checked)
                     this.AddExchangeVssItemToResources(item.Metadata);
                 else if (item.CheckBoxState == CheckBoxStates.Unchecked)
-                    this.RemoveExchangeVssItemToResources(item.Metadata);
+                    this.RemoveExchangeVssItemFromResources(item.Metadata);
             }
         }
 
@@ -553,7 +553,7 @@ namespace DalnoVan.Explorer
             }
         }
 
-        private void RemoveExchangeVssItemToResources(object tag)
+        private void RemoveExchangeVssItemFromResources(object tag)
         {
             ExchangeVssItem item = tag as ExchangeVssItem;
             if (item != null)
@@ -562,17 +562,17 @@ namespace DalnoVan.Explorer
                 {
                     foreach (ExchangeVssItem child in item.Children)
                     {
-                        this.RemoveExchangeVssItemToResources(child.Metadata);
+                        this.RemoveExchangeVssItemFromResources(child.Metadata);
                     }
                 }
                 else
                 {
-                    this.RemoveExchangeVssItemToResources(item.Metadata);
+                    this.RemoveExchangeVssItemFromResources(item.Metadata);
                 }
             }
         }
 
-        private void RemoveExchangeVssItemToResources(ExchangeStoreMetadata metadata)
+        private void RemoveExchangeVssItemFromResources(ExchangeStoreMetadata metadata)
         {
             int count = this.ExchangeVssStores.RemoveAll((item) => item.LogicalPath == metadata.LogicalPath && item.Name == metadata.Name);
             // The OR keeps an earlier modification flag set, so a removal that matched nothing

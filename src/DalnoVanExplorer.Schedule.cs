@@ -205,7 +205,7 @@ namespace DalnoVan.Explorer
             return isRealParent;
         }
 
-        private string GetParentResourceForCurrentResourse(string resource)
+        private string GetParentResourceForCurrentResource(string resource)
         {
             var parentResource = string.Empty;
             var parentResourceLength = int.MaxValue;
@@ -274,7 +274,7 @@ namespace DalnoVan.Explorer
             }
         }
 
-        private void RemoveResourceToSchedule(TreeNode parentNode, TreeNode objTreeNode, string resource, bool resourceItself, bool checkForDuplicate)
+        private void RemoveResourceFromSchedule(TreeNode parentNode, TreeNode objTreeNode, string resource, bool resourceItself, bool checkForDuplicate)
         {
             if (parentNode == null) return;
             CShItem parentObj = (CShItem)parentNode.Tag;
@@ -285,7 +285,7 @@ namespace DalnoVan.Explorer
             // ancestor has to be broken up into its children rather than simply removed.
             if (!immediateRemove && IsResourceChildOfSomeTopLevelResource(resource))
             {
-                var parentResource = GetParentResourceForCurrentResourse(resource);
+                var parentResource = GetParentResourceForCurrentResource(resource);
                 RecursivelyDeleteWithAddingChildElements(parentResource, resource);
                 TaskModified = true;
             }
@@ -502,13 +502,13 @@ namespace DalnoVan.Explorer
             TaskModified = true;
         }
 
-        private void RemoveSystemStateResourceToSchedule()
+        private void RemoveSystemStateResourceFromSchedule()
         {
             m_SystemStateResources.Clear();
             TaskModified = true;
         }
 
-        private void RemoveExchangeResourceToSchedule(TreeNode parentNode, string resource)
+        private void RemoveExchangeResourceFromSchedule(TreeNode parentNode, string resource)
         {
             if (parentNode == null) return;
 
@@ -537,7 +537,7 @@ namespace DalnoVan.Explorer
                 // Nothing was stored at or below this path, so it must be covered by an ancestor
                 // entry. The ancestor is removed going upward, and then every sibling except this
                 // resource is listed one by one to keep them scheduled.
-                RemoveExchangeResourceToSchedule(parentNode.Parent, ((PluginBackupItem)parentNode.Tag).FullPath);
+                RemoveExchangeResourceFromSchedule(parentNode.Parent, ((PluginBackupItem)parentNode.Tag).FullPath);
 
                 Type parentNodeType = parentNode.Tag.GetType();
                 TreeNodeCollection children = null;
@@ -634,7 +634,7 @@ namespace DalnoVan.Explorer
             }
         }
 
-        private void RemoveSQLResourceToSchedule(TreeNode parentNode, string resource)
+        private void RemoveSQLResourceFromSchedule(TreeNode parentNode, string resource)
         {
             if (parentNode == null)
             {
@@ -909,7 +909,7 @@ namespace DalnoVan.Explorer
             }
         }
 
-        private void AddListItemFromSchedule(ListViewItem lvi)
+        private void AddListItemToSchedule(ListViewItem lvi)
         {
 
             if (lvi.Tag is SQLServerDatabase)

@@ -713,7 +713,7 @@ namespace DalnoVan.Explorer
 				// every refresh.
 				if (objCShItem.CheckBoxState == CheckBoxStates.Indeterminate || forceUpdate)
 				{
-					iNewState = SetCheckBoxStates(objCShItem);
+					iNewState = GetCheckBoxState(objCShItem);
 				}
 				else
 				{
