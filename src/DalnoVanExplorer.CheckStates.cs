@@ -97,7 +97,7 @@ namespace DalnoVan.Explorer
             // this node's parent is that folder.
             if (folderView.SelectedNode != null)
             {
-                parent = ((MAPIBaseNode)node.Tag).TreeParent;
+                parent = mbn.TreeParent;
                 if (parent == folderView.SelectedNode)
                     _UpdateMAPIListViewItemsState();
             }
@@ -344,7 +344,7 @@ namespace DalnoVan.Explorer
                 IEnumerable childCollection;
                 if (node.Tag.GetType() == typeof(MAPIMailboxNode))
                 {
-                    childCollection = ((MAPIBaseNode)node.Tag).ChildCollection;
+                    childCollection = mbn.ChildCollection;
                 }
                 else
                 {
@@ -946,7 +946,7 @@ namespace DalnoVan.Explorer
                     IEnumerable childCollection = null;
                     if (node.Tag.GetType() == typeof(MAPIMailboxNode))
                     {
-                        childCollection = ((MAPIBaseNode)node.Tag).ChildCollection;
+                        childCollection = mbn.ChildCollection;
                     }
                     else
                     {

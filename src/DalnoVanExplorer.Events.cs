@@ -521,8 +521,6 @@ namespace DalnoVan.Explorer
 
         private void explorer_AfterSelect(object sender, TreeViewEventArgs e)
         {
-            TreeNode selectedNode = e.Node;
-
             if (e.Node.Tag.GetType().ToString() == "DalnoVan.Explorer.CShItem")
             {
                 CShItem Item = (CShItem)e.Node.Tag;
@@ -587,7 +585,7 @@ namespace DalnoVan.Explorer
             }
             else if (e.Node.Tag.GetType().ToString().EndsWith("SystemStateBackend"))
             {
-                this.DisplaySystemStateItems(((DalnoVan.Plugins.Common.PluginBackupItem)selectedNode.Tag).CheckBoxState == CheckBoxStates.Checked);
+                this.DisplaySystemStateItems(((DalnoVan.Plugins.Common.PluginBackupItem)e.Node.Tag).CheckBoxState == CheckBoxStates.Checked);
                 if (OnRefreshStatusUpdated != null)
                     OnRefreshStatusUpdated(this, false);
             }
@@ -745,16 +743,15 @@ namespace DalnoVan.Explorer
 
         private void Browse(ListViewItem clickedItem, CShItem browseMe)
         {
-            CShItem csh = browseMe;
-            if (csh.IsFolder)
+            if (browseMe.IsFolder)
             {
-                this.GoToFolder(csh.Path);
+                this.GoToFolder(browseMe.Path);
             }
-            else if (csh.IsLink)
+            else if (browseMe.IsLink)
             {
                 // The shortcut is resolved to its target file. The view then moves to the target's
                 // folder and selects the file there.
-                ShellShortcut link = new ShellShortcut(csh.Path);
+                ShellShortcut link = new ShellShortcut(browseMe.Path);
                 string linkPath = link.GetLinkPath();
                 link.Dispose();
                 // If the link could not be loaded, GetLinkPath returns an empty string and the
@@ -825,7 +822,7 @@ namespace DalnoVan.Explorer
                 // The MAPI view toggles a single direction shared by all columns, so clicking a
                 // new column also flips the order.
                 filesView.Sorting = (filesView.Sorting == SortOrder.Ascending) ? SortOrder.Descending : SortOrder.Ascending;
-                filesView.ListViewItemSorter = new ListViewCellValueComparer(e.Column, filesView.Sorting == SortOrder.Ascending ? true : false);
+                filesView.ListViewItemSorter = new ListViewCellValueComparer(e.Column, filesView.Sorting == SortOrder.Ascending);
                 filesView.Sort();
 
                 return;

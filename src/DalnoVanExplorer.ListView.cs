@@ -287,12 +287,11 @@ namespace DalnoVan.Explorer
 			// cItem.CheckBoxState always matches the image.
 			bool resourceProcessible = IsResourceProcessible(cItem);
 			int imageIndex = 0;
-			DalnoVan.Utils.Common.CheckBoxStates num2 = checkBoxState;
-			if (num2 != DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
+			if (checkBoxState != DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
 			{
-				if (num2 != DalnoVan.Utils.Common.CheckBoxStates.Checked)
+				if (checkBoxState != DalnoVan.Utils.Common.CheckBoxStates.Checked)
 				{
-					if (num2 == DalnoVan.Utils.Common.CheckBoxStates.Partial)
+					if (checkBoxState == DalnoVan.Utils.Common.CheckBoxStates.Partial)
 					{
 						if (resourceProcessible)
 						{
@@ -474,16 +473,16 @@ namespace DalnoVan.Explorer
 			DalnoVan.Utils.Common.CheckBoxStates state;
 			if(item != null)
 			{
-				string ressourceFullPath = item.FullPath;
+				string resourceFullPath = item.FullPath;
 				// Some VSS items have no FullPath; their schedule key is then built as
 				// LogicalPath\Name.
 				if(item.FullPath == null)
 				{
 					DalnoVan.Plugins.ExchangeVss.ExchangeVssItem eItem = (DalnoVan.Plugins.ExchangeVss.ExchangeVssItem)item;
-					ressourceFullPath = eItem.Metadata.LogicalPath + "\\" + eItem.Metadata.Name;
+					resourceFullPath = eItem.Metadata.LogicalPath + "\\" + eItem.Metadata.Name;
 				}
 				
-				state = GetExchangeCheckBoxState(ressourceFullPath);
+				state = GetExchangeCheckBoxState(resourceFullPath);
 
 				if(item.IsBackupable)
 				{
@@ -589,16 +588,14 @@ namespace DalnoVan.Explorer
 		
 		private string[] _MakeListViewItemStringArray(params object[] props)
 		{
-			string[] subItems = null;
 			int sub = 2;
 			// The first two slots are left for the caller to fill with name and type, so props
 			// land at index 2 onward. For example, 3 props give a 5-slot array with props at 2, 3
 			// and 4. A null prop leaves its slot null, which lets callers skip a column.
-			subItems = new string[2 + props.Length];
-			object[] valid = props;
-			for (int i = 0; i < valid.Length; i++)
+			string[] subItems = new string[2 + props.Length];
+			for (int i = 0; i < props.Length; i++)
 			{
-				object prop = valid[i];
+				object prop = props[i];
 				if (prop != null)
 				{
 					subItems[sub] = prop.ToString();
@@ -805,7 +802,7 @@ namespace DalnoVan.Explorer
 					DalnoVanExplorer.ExchStorageGroup storageGroup = (DalnoVanExplorer.ExchStorageGroup)folderView.SelectedNode.Tag;
 					foreach (System.Windows.Forms.TreeNode childNode in storageGroup.ChildNodes)
 					{
-						AddExchangeListViewItem(childNode, ((DalnoVan.Plugins.Common.PluginBackupItem)folderView.SelectedNode.Tag).CheckBoxState);
+						AddExchangeListViewItem(childNode, storageGroup.CheckBoxState);
 					}
 				}
 				else
@@ -932,7 +929,7 @@ namespace DalnoVan.Explorer
 				}
 				else if (selectedNode.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMailboxNode))
 				{
-					System.Collections.ArrayList childCollection = ((DalnoVan.Plugins.MAPI.MAPIBaseNode)((DalnoVan.Plugins.MAPI.MAPIMailboxNode)selectedNode.Tag)).ChildCollection;
+					System.Collections.ArrayList childCollection = ((DalnoVan.Plugins.MAPI.MAPIMailboxNode)selectedNode.Tag).ChildCollection;
 					// A collection that holds only a single null entry is skipped; any other
 					// collection, including an empty one, is listed.
 					if (childCollection.Count != 1 || childCollection[0] != null)
@@ -945,8 +942,7 @@ namespace DalnoVan.Explorer
 				}
 				else
 				{
-					System.Collections.IEnumerable childItemsCollection = selectedNode.Nodes;
-					foreach (System.Windows.Forms.TreeNode child in childItemsCollection)
+					foreach (System.Windows.Forms.TreeNode child in selectedNode.Nodes)
 					{
 						// Mailbox nodes that failed to load are listed as unchecked and disabled,
 						// whatever state they hold.

@@ -77,10 +77,10 @@ namespace DalnoVan.Explorer
                 else if (strTagType.IndexOf("EXCH") >= 0)
                 {
                     RemoveExchangeResourceFromSchedule(this.folderView.SelectedNode, 
-                        ((Plugins.Common.PluginBackupItem)((TreeNode)lvi.Tag).Tag).FullPath);
+                        ((Plugins.Common.PluginBackupItem)pluginNode.Tag).FullPath);
 
                     this.filesView.BeginUpdate();
-                    ((Plugins.Common.PluginBackupItem) ((TreeNode) lvi.Tag).Tag).CheckBoxState = CheckBoxStates.Unchecked;
+                    ((Plugins.Common.PluginBackupItem)pluginNode.Tag).CheckBoxState = CheckBoxStates.Unchecked;
                     lvi.StateImageIndex = (int)CheckBoxStates.Unchecked;
                     this.filesView.EndUpdate();
 
@@ -92,14 +92,14 @@ namespace DalnoVan.Explorer
                 else if (pluginNode.Tag.GetType().BaseType == typeof(Plugins.MAPI.MAPIBaseNode))
                 {
                     bool isFolderNode = (pluginNode.Tag is Plugins.MAPI.MAPIFolderNode);
-                    this._RemoveMAPIResourceFromSchedule((TreeNode)lvi.Tag, isFolderNode, this.folderView.SelectedNode);
+                    this._RemoveMAPIResourceFromSchedule(pluginNode, isFolderNode, this.folderView.SelectedNode);
                     CheckBoxStates state = CheckBoxStates.Unchecked;
 
                     this.filesView.BeginUpdate();
                     this._SetMAPIListViewItemState(lvi, state);
                     this.filesView.EndUpdate();
 
-                    this._SetMAPINodeState((TreeNode)lvi.Tag, state);
+                    this._SetMAPINodeState(pluginNode, state);
                     return;
                 }
             }
@@ -159,7 +159,7 @@ namespace DalnoVan.Explorer
                     for (int i=0; i < childNodesCount; i++)
                         if (childNodes[i].Tag.Equals (lvi.Tag) )
                         {
-                            SetTreeNodeAndChildrenStateRecursively((CShItem) lvi.Tag, childNodes[i],
+                            SetTreeNodeAndChildrenStateRecursively(item, childNodes[i],
                                 CheckBoxStates.Unchecked);
                             break;
                         }
@@ -193,9 +193,7 @@ namespace DalnoVan.Explorer
             Point ptClicked = folderView.PointToClient(new Point(iXScreenPos, iYScreenPos));
 
             // Find node
-            TreeNode tnHit = GetTreeNodeHitAtCheckBoxByClientPosition(ptClicked.X, ptClicked.Y);
-
-            return tnHit;
+            return GetTreeNodeHitAtCheckBoxByClientPosition(ptClicked.X, ptClicked.Y);
         }
 
         private TreeNode GetTreeNodeHitAtCheckBoxByClientPosition(int iXClientPos, int iYClientPos)
@@ -699,7 +697,7 @@ namespace DalnoVan.Explorer
 
                         if (baseNode.Type == PluginBackupItemType.MAPI_Mailbox)
                         {
-                            foreach (TreeNode child in ((MAPIBaseNode)node.Tag).ChildCollection)
+                            foreach (TreeNode child in baseNode.ChildCollection)
                             {
                                 this._SetMAPIImages(child);
 

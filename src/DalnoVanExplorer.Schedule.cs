@@ -277,7 +277,6 @@ namespace DalnoVan.Explorer
         private void RemoveResourceFromSchedule(TreeNode parentNode, TreeNode objTreeNode, string resource, bool resourceItself, bool checkForDuplicate)
         {
             if (parentNode == null) return;
-            CShItem parentObj = (CShItem)parentNode.Tag;
 
             bool immediateRemove = DirectRemoveFromResources(resource);
 
@@ -956,11 +955,11 @@ namespace DalnoVan.Explorer
                 }
                 else if (tagTypeUpCased.IndexOf("EXCH") >= 0)
                 {
-                    AddExchangeResourceToSchedule(folderView.SelectedNode, ((PluginBackupItem)((TreeNode)lvi.Tag).Tag).FullPath);
+                    AddExchangeResourceToSchedule(folderView.SelectedNode, ((PluginBackupItem)tag.Tag).FullPath);
 
                     filesView.BeginUpdate();
 
-                    ((PluginBackupItem)((TreeNode)lvi.Tag).Tag).CheckBoxState = CheckBoxStates.Checked;
+                    ((PluginBackupItem)tag.Tag).CheckBoxState = CheckBoxStates.Checked;
                     lvi.StateImageIndex = 2;
 
                     filesView.EndUpdate();
@@ -969,13 +968,13 @@ namespace DalnoVan.Explorer
                 }
                 else if (tag.Tag.GetType().BaseType == typeof(MAPIBaseNode))
                 {
-                    _AddMAPIResourceToSchedule(folderView.SelectedNode, (TreeNode)lvi.Tag);
+                    _AddMAPIResourceToSchedule(folderView.SelectedNode, tag);
                     CheckBoxStates state = CheckBoxStates.Checked;
 
                     filesView.BeginUpdate();
                     this._SetMAPIListViewItemState(lvi, state);
                     filesView.EndUpdate();
-                    this._SetMAPINodeState((TreeNode)lvi.Tag, state);
+                    this._SetMAPINodeState(tag, state);
                 }
             }
             else

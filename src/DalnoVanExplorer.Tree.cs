@@ -403,16 +403,14 @@ namespace DalnoVan.Explorer
 			CheckBoxStates state = GetExchangeCheckBoxState(fullPath);
 			// For VSS Exchange items the scheduled state is read from the stored checkbox state,
 			// not from the schedule list.
-			bool ss = (state == CheckBoxStates.CheckboxCheckeState);
-			return ss;
+			return state == CheckBoxStates.CheckboxCheckeState;
 		}
 
 		//===========================================================================
 		private bool IsVssExchangeResourceChildScheduled(string fullPath)
 		{
 			CheckBoxStates state = GetExchangeCheckBoxState(fullPath);
-			bool ss = (state == CheckBoxStates.CheckedStateMixChild);
-			return ss;
+			return state == CheckBoxStates.CheckedStateMixChild;
 		}
 
 		//===========================================================================
@@ -533,7 +531,6 @@ namespace DalnoVan.Explorer
 					//ExchangeBackupInfoEx.BackupItem: complex data structure
 					//should hide this data from 1 levels up for better understanding
 					org = ((PluginBackupItem)exchNode.Tag).FullPath;
-					ESEBackupInfo ssii = (ESEBackupInfo)exchNode.Tag;
 
 					// The children of the clone get their images set, then move into the storage
 					// group tag, and the visible child nodes are removed. Later state rollups read
@@ -608,7 +605,7 @@ namespace DalnoVan.Explorer
 		private void _SetMAPINodeImage(TreeNode node)
 		{
 			MAPIBaseNode mapiNode = (MAPIBaseNode)node.Tag;
-			switch (((PluginBackupItem)mapiNode).Type)
+			switch (mapiNode.Type)
 			{
 				case PluginBackupItemType.MapiProfile:
 				case PluginBackupItemType.MapiDataStore:
@@ -630,7 +627,7 @@ namespace DalnoVan.Explorer
 				// Any MAPI type not listed here throws, so new plugin item types must be added to
 				// this switch.
 				default:
-					throw new Exception(String.Format("Unhandled MAPIBaseNode.Type: {0}", ((PluginBackupItem)mapiNode).Type));
+					throw new Exception(String.Format("Unhandled MAPIBaseNode.Type: {0}", mapiNode.Type));
 
 			}
 		}
@@ -659,7 +656,7 @@ namespace DalnoVan.Explorer
 				case PluginBackupItemType.SQLNode:
 					sqlNode.ImageIndex = PluginConstants.SQLServerImgIndexes[0];
 
-					string org = ((PluginBackupItem)sqlNode.Tag).FullPath;
+					string org = sqlBackupItem.FullPath;
 					SQLServerBackend backend = (SQLServerBackend)sqlNode.Tag;
 
 					// As with Exchange storage groups, the database children are kept in the
