@@ -231,10 +231,8 @@ namespace DalnoVan.Explorer
 					// A virtual (non-file-system) item cannot be scheduled itself. It shows
 					// Partial when a scheduled resource lies under one of its children or
 					// grandchildren; the search goes two levels deep only.
-					System.Collections.IEnumerator enum2 = cItem.GetDirectories(false, isHomeProfile).GetEnumerator();
-					while (enum2.MoveNext())
+					foreach (CShItem item in cItem.GetDirectories(false, isHomeProfile))
 					{
-						CShItem item = (CShItem) enum2.Current;
 						if (item.IsFileSystem)
 						{
 							if (IsResourceChildScheduled(item.Path))
@@ -368,19 +366,15 @@ namespace DalnoVan.Explorer
 			try
 			{
 				ArrayList items = new ArrayList();
-				System.Collections.IEnumerator enum2 = item.GetItems(false, isHomeProfile).GetEnumerator();
-				while (enum2.MoveNext())
+				foreach (CShItem file in item.GetItems(false, isHomeProfile))
 				{
-					CShItem file = (CShItem) enum2.Current;
 					if (!HideThisItem(file))
 					{
 						items.Add(file);
 					}
 				}
-				System.Collections.IEnumerator enum3 = item.GetDirectories(false, isHomeProfile).GetEnumerator();
-				while (enum3.MoveNext())
+				foreach (CShItem subItem in item.GetDirectories(false, isHomeProfile))
 				{
-					CShItem subItem = (CShItem) enum3.Current;
 					if (!HideThisFolder(subItem))
 					{
 						items.Add(subItem);
@@ -401,10 +395,8 @@ namespace DalnoVan.Explorer
 				// end of this method sets it again for the next call.
 				itemIconsLoaded.WaitOne();
 				filesView.Items.Clear();
-				System.Collections.IEnumerator enum4 = items.GetEnumerator();
-				while (enum4.MoveNext())
+				foreach (CShItem cItem in items)
 				{
-					CShItem cItem = (CShItem) enum4.Current;
 					if (!HideThisItem(cItem))
 					{
 						ListViewItem lvItem = new ListViewItem(cItem.DisplayName);
