@@ -919,7 +919,7 @@ namespace DalnoVan.Explorer
                 filesView.BeginUpdate();
 
                 dbTag.CheckBoxState = CheckBoxStates.Checked;
-                lvi.StateImageIndex = 2;
+                lvi.StateImageIndex = (int)CheckBoxStates.Checked;
 
                 filesView.EndUpdate();
             }
@@ -929,7 +929,7 @@ namespace DalnoVan.Explorer
                 filesView.BeginUpdate();
 
                 tag.CheckBoxState = CheckBoxStates.Checked;
-                lvi.StateImageIndex = 2;
+                lvi.StateImageIndex = (int)CheckBoxStates.Checked;
 
                 filesView.EndUpdate();
 
@@ -949,7 +949,7 @@ namespace DalnoVan.Explorer
                     filesView.BeginUpdate();
 
                     ((SQLServerDatabase)tag.Tag).CheckBoxState = CheckBoxStates.Checked;
-                    lvi.StateImageIndex = 2;
+                    lvi.StateImageIndex = (int)CheckBoxStates.Checked;
 
                     filesView.EndUpdate();
                 }
@@ -960,7 +960,7 @@ namespace DalnoVan.Explorer
                     filesView.BeginUpdate();
 
                     ((PluginBackupItem)tag.Tag).CheckBoxState = CheckBoxStates.Checked;
-                    lvi.StateImageIndex = 2;
+                    lvi.StateImageIndex = (int)CheckBoxStates.Checked;
 
                     filesView.EndUpdate();
 
@@ -988,7 +988,7 @@ namespace DalnoVan.Explorer
                     filesView.BeginUpdate();
 
                     tag.CheckBoxState = CheckBoxStates.Checked;
-                    lvi.StateImageIndex = 2;
+                    lvi.StateImageIndex = (int)CheckBoxStates.Checked;
 
                     filesView.EndUpdate();
 
