@@ -22,12 +22,12 @@ using DalnoVan.Plugins.ExchangeServer;
 
 namespace DalnoVan.Explorer
 {
-	public partial class DalnoVanExplorer : System.Windows.Forms.UserControl
+	public partial class DalnoVanExplorer : UserControl
 	{
 		private void StartUpDirectoryChanged()
 		{
-			DalnoVan.Plugins.SQLServer.SQLServerBackend sqlServerBackend;
-			System.Windows.Forms.TreeNode sqlServerRoot;
+			SQLServerBackend sqlServerBackend;
+			TreeNode sqlServerRoot;
 			if (ParentForm == null)
 			{
 				return;
@@ -42,12 +42,12 @@ namespace DalnoVan.Explorer
 			// Val parses the leading number of m_StartUpDirectory as a shell folder id, and 0
 			// selects the top shell folder. Special folders are added only in that case.
 			CShItem cItem = CShItem.GetCShItem((ShellDll.CSIDL) Microsoft.VisualBasic.Conversion.Val(m_StartUpDirectory), isHomeProfile);
-			Root = new System.Windows.Forms.TreeNode(cItem.DisplayName);
+			Root = new TreeNode(cItem.DisplayName);
 			Root.ImageIndex = SystemImageListManager.Instance.GetIconIndex(ref cItem, false, false, false);
 			Root.SelectedImageIndex = Root.ImageIndex;
 			Root.Tag = cItem;
-			System.Collections.ArrayList items = cItem.GetDirectories(m_forceResourcesRefresh, isHomeProfile);
-			System.Collections.ArrayList newItems = new System.Collections.ArrayList();
+			ArrayList items = cItem.GetDirectories(m_forceResourcesRefresh, isHomeProfile);
+			ArrayList newItems = new ArrayList();
 			foreach (CShItem item in items)
 			{
 				if (!HideThisFolder(item))
@@ -61,7 +61,7 @@ namespace DalnoVan.Explorer
 			
 			folderView.Nodes.Add(Root);
 			Root.Expand();
-			SetTreeNodeState(Root, DalnoVan.Utils.Common.CheckBoxStates.None, true, m_forceResourcesRefresh);
+			SetTreeNodeState(Root, CheckBoxStates.None, true, m_forceResourcesRefresh);
 
 			
 			if (!isHomeProfile && settings.ActivateExchange)
@@ -69,10 +69,10 @@ namespace DalnoVan.Explorer
 				// && binds tighter than ||, so this branch takes Exchange 2000 on any OS but
 				// Exchange 2003 only on Windows 2003. Every other case falls through to the VSS
 				// backend.
-				if (DalnoVan.Plugins.ExchangeServer.ExchangeServerBackend.InstalledExchangeVersion == DalnoVan.Plugins.ExchangeServer.ExchangeVersion.Exchange2000 || DalnoVan.Plugins.ExchangeServer.ExchangeServerBackend.InstalledExchangeVersion == DalnoVan.Plugins.ExchangeServer.ExchangeVersion.Exchange2003 && DalnoVan.Utils.System.Win32.GetOSVersion() == OSVersion.Windows2003)
+				if (ExchangeServerBackend.InstalledExchangeVersion == ExchangeVersion.Exchange2000 || ExchangeServerBackend.InstalledExchangeVersion == ExchangeVersion.Exchange2003 && Win32.GetOSVersion() == OSVersion.Windows2003)
 				{
-					DalnoVan.Plugins.ExchangeServer.ExchangeServerBackend exchServBackend = DalnoVan.Common.PluginConstants.ExchServBackend;
-					System.Windows.Forms.TreeNode exchRoot = exchServBackend.GetBackupItems();
+					ExchangeServerBackend exchServBackend = PluginConstants.ExchServBackend;
+					TreeNode exchRoot = exchServBackend.GetBackupItems();
 					if (exchRoot != null)
 					{
 						folderView.Nodes.Add(exchRoot);
@@ -81,15 +81,15 @@ namespace DalnoVan.Explorer
 						ExchangeRoot.Expand();
 						// The Exchange root is disabled either way. It shows checked when any
 						// store resource is scheduled, otherwise unchecked.
-						SetExchangeNodeState(ExchangeRoot, m_ExchangeStoreResources.Count == 0 ? DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled : DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled, m_forceResourcesRefresh, true, false);
+						SetExchangeNodeState(ExchangeRoot, m_ExchangeStoreResources.Count == 0 ? CheckBoxStates.UncheckedDisabled : CheckBoxStates.CheckedDisabled, m_forceResourcesRefresh, true, false);
 					}
 				}
-				else if (DalnoVan.Common.PluginConstants.ExchangeVssBackend != null)
+				else if (PluginConstants.ExchangeVssBackend != null)
 				{
-					DalnoVan.Plugins.ExchangeVss.ExchangeVssItem exchVssRoot = DalnoVan.Common.PluginConstants.ExchangeVssBackend.GetRoot();
+					ExchangeVssItem exchVssRoot = PluginConstants.ExchangeVssBackend.GetRoot();
 					if (exchVssRoot != null)
 					{
-						System.Windows.Forms.TreeNode treeNode = new System.Windows.Forms.TreeNode(exchVssRoot.Text)
+						TreeNode treeNode = new TreeNode(exchVssRoot.Text)
 						{
 							Tag = exchVssRoot
 						};
@@ -98,18 +98,18 @@ namespace DalnoVan.Explorer
 						// are loaded.
 						TreeNode treeChildDummy = new TreeNode();
 						treeNode.Nodes.Add(treeChildDummy);
-						treeNode.ImageIndex = DalnoVan.Common.PluginConstants.ExchImgIndexes[0];
+						treeNode.ImageIndex = PluginConstants.ExchImgIndexes[0];
 						// The VSS root shows Partial when any store is selected, and
 						// unchecked-disabled when none is.
 						if (ExchangeVssStores.Count > 0)
 						{
 							treeNode.StateImageIndex = 3;
-							SetTreeNodeState(treeNode, DalnoVan.Utils.Common.CheckBoxStates.Partial, false);
+							SetTreeNodeState(treeNode, CheckBoxStates.Partial, false);
 						}
 						else
 						{
 							treeNode.StateImageIndex = 4;
-							SetTreeNodeState(treeNode, DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled, false);
+							SetTreeNodeState(treeNode, CheckBoxStates.UncheckedDisabled, false);
 						}
 						ExchangeVssRoot = treeNode;
 					}
@@ -118,9 +118,9 @@ namespace DalnoVan.Explorer
 			
 			if (!isHomeProfile)
 			{
-				System.Collections.Generic.Dictionary<string,DalnoVan.Common.SqlServerPlugin>.ValueCollection sqlServerPlugins = DalnoVan.Common.PluginConstants.SqlServerPluginList.Values;
+				Dictionary<string,SqlServerPlugin>.ValueCollection sqlServerPlugins = PluginConstants.SqlServerPluginList.Values;
 				
-				foreach (DalnoVan.Common.SqlServerPlugin sqlServPlugin in sqlServerPlugins)
+				foreach (SqlServerPlugin sqlServPlugin in sqlServerPlugins)
 				{
 					if (sqlServPlugin.SqlServerConfig.Active == true)
 					{
@@ -134,7 +134,7 @@ namespace DalnoVan.Explorer
 							// makes Add throw.
 							SqlServerRootList.Add(sqlServerRoot.Text, sqlServerRoot);
 							SqlServerRootList[sqlServerRoot.Text].Expand();
-							SetSQLNodeState(SqlServerRootList[sqlServerRoot.Text], DalnoVan.Utils.Common.CheckBoxStates.None, m_forceResourcesRefresh);
+							SetSQLNodeState(SqlServerRootList[sqlServerRoot.Text], CheckBoxStates.None, m_forceResourcesRefresh);
 						}
 					}
 				}
@@ -143,11 +143,11 @@ namespace DalnoVan.Explorer
 			
 			TreeNode systemStateRoot = null;
 			
-			OSVersion osversion = DalnoVan.Utils.System.Win32.GetOSVersion();
+			OSVersion osversion = Win32.GetOSVersion();
 			// System state is never offered on Windows 2008 or 2008 R2.
 			if (osversion != OSVersion.Windows2008R2 && osversion != OSVersion.Windows2008)
 			{
-				systemStateRoot = DalnoVan.Common.PluginConstants.SystemStateBackend.GetBackupItems();
+				systemStateRoot = PluginConstants.SystemStateBackend.GetBackupItems();
 			}
 
 			if (systemStateRoot != null)
@@ -155,15 +155,15 @@ namespace DalnoVan.Explorer
 				folderView.Nodes.Add(systemStateRoot);
 				SetSystemStateImage(systemStateRoot);
 				SystemStateRoot = systemStateRoot;
-				SetSystemStateNodeState(SystemStateRoot, DalnoVan.Utils.Common.CheckBoxStates.None, m_forceResourcesRefresh);
+				SetSystemStateNodeState(SystemStateRoot, CheckBoxStates.None, m_forceResourcesRefresh);
 			}
 			
 			if (!isHomeProfile && settings.ActivateMAPI)
 			{
-				System.Windows.Forms.TreeNode mapiRoot = DalnoVan.Common.PluginConstants.MapiBackend.GetBackupItems();
+				TreeNode mapiRoot = PluginConstants.MapiBackend.GetBackupItems();
 				// Tag is cast to MAPIRootNode without a check. A load error is only logged; the
 				// root is still added so the user can see it.
-				System.Exception ex = ((MAPIRootNode) mapiRoot.Tag).Error;
+				Exception ex = ((MAPIRootNode) mapiRoot.Tag).Error;
 				if (ex != null && OnLogEvent != null)
 				{
 					OnLogEvent.Invoke("GetBackupItems for MS Exchange folder level failed", ex, LogAction.ServerResourcesLoading, LogType.MSExchangeWarn, LogStep.EachResourcesLoading, LogResult.Failed);
@@ -172,7 +172,7 @@ namespace DalnoVan.Explorer
 				_SetMAPIImages(mapiRoot);
 				MapiRoot = mapiRoot;
 				MapiRoot.Expand();
-				_SetMAPINodeState(MapiRoot, DalnoVan.Utils.Common.CheckBoxStates.Unchecked, false, true, false);
+				_SetMAPINodeState(MapiRoot, CheckBoxStates.Unchecked, false, true, false);
 				// Runs after the MAPI node states are set, so scheduled MAPI resources are matched
 				// to nodes that are already in place.
 				_MapMAPIResourcesToNodes();
@@ -207,23 +207,23 @@ namespace DalnoVan.Explorer
 			itemIconsLoaded.Set();
 		}
 		
-		private DalnoVan.Utils.Common.CheckBoxStates GetCheckBoxState(CShItem cItem)
+		private CheckBoxStates GetCheckBoxState(CShItem cItem)
 		{
-			DalnoVan.Utils.Common.CheckBoxStates checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Unchecked;
+			CheckBoxStates checkBoxState = CheckBoxStates.Unchecked;
 			string path = cItem.Path;
 			// Paths starting with ':' are never matched directly against the schedule; they can
 			// only become Partial.
 			if (cItem.IsFileSystem && !path.StartsWith(":") && IsResourceScheduled(path))
 			{
-				checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Checked;
+				checkBoxState = CheckBoxStates.Checked;
 			}
-			if (checkBoxState == DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
+			if (checkBoxState == CheckBoxStates.Unchecked)
 			{
 				if (cItem.IsFileSystem)
 				{
 					if (IsResourceChildScheduled(path))
 					{
-						checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Partial;
+						checkBoxState = CheckBoxStates.Partial;
 					}
 				}
 				else
@@ -237,7 +237,7 @@ namespace DalnoVan.Explorer
 						{
 							if (IsResourceChildScheduled(item.Path))
 							{
-								checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Partial;
+								checkBoxState = CheckBoxStates.Partial;
 								break;
 							}
 						}
@@ -252,7 +252,7 @@ namespace DalnoVan.Explorer
 								{
 									if (subItem.IsFileSystem && IsResourceChildScheduled(subItem.Path))
 									{
-										checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.Partial;
+										checkBoxState = CheckBoxStates.Partial;
 										break;
 									}
 								}
@@ -264,14 +264,14 @@ namespace DalnoVan.Explorer
 			return checkBoxState;
 		}
 		
-		private void SetListViewItemState(DalnoVan.Utils.Common.CheckBoxStates treeItemState, ListViewItem listItem)
+		private void SetListViewItemState(CheckBoxStates treeItemState, ListViewItem listItem)
 		{
 			CShItem cItem = (CShItem) listItem.Tag;
-			DalnoVan.Utils.Common.CheckBoxStates checkBoxState;
+			CheckBoxStates checkBoxState;
 			// Uses the non-short-circuit |, so both comparisons always run. Only a fully Checked
 			// or Unchecked parent is passed down as is; any other parent state makes each child
 			// work out its own state from the schedule.
-			if (!(treeItemState == DalnoVan.Utils.Common.CheckBoxStates.Checked | treeItemState == DalnoVan.Utils.Common.CheckBoxStates.Unchecked))
+			if (!(treeItemState == CheckBoxStates.Checked | treeItemState == CheckBoxStates.Unchecked))
 			{
 				checkBoxState = GetCheckBoxState(cItem);
 			}
@@ -285,11 +285,11 @@ namespace DalnoVan.Explorer
 			// cItem.CheckBoxState always matches the image.
 			bool resourceProcessible = IsResourceProcessible(cItem);
 			int imageIndex = 0;
-			if (checkBoxState != DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
+			if (checkBoxState != CheckBoxStates.Unchecked)
 			{
-				if (checkBoxState != DalnoVan.Utils.Common.CheckBoxStates.Checked)
+				if (checkBoxState != CheckBoxStates.Checked)
 				{
-					if (checkBoxState == DalnoVan.Utils.Common.CheckBoxStates.Partial)
+					if (checkBoxState == CheckBoxStates.Partial)
 					{
 						if (resourceProcessible)
 						{
@@ -298,7 +298,7 @@ namespace DalnoVan.Explorer
 						else
 						{
 							imageIndex = 5;
-							checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled;
+							checkBoxState = CheckBoxStates.CheckedDisabled;
 						}
 					}
 				}
@@ -311,7 +311,7 @@ namespace DalnoVan.Explorer
 					else
 					{
 						imageIndex = 5;
-						checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled;
+						checkBoxState = CheckBoxStates.CheckedDisabled;
 					}
 				}
 			}
@@ -324,7 +324,7 @@ namespace DalnoVan.Explorer
 				else
 				{
 					imageIndex = 4;
-					checkBoxState = DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled;
+					checkBoxState = CheckBoxStates.UncheckedDisabled;
 				}
 			}
 			cItem.CheckBoxState = checkBoxState;
@@ -343,7 +343,7 @@ namespace DalnoVan.Explorer
 				int count = filesView.Items.Count;
 				// Every row takes its state from the selected tree node, whose Tag must be a
 				// CShItem.
-				DalnoVan.Utils.Common.CheckBoxStates state = ((CShItem) folderView.SelectedNode.Tag).CheckBoxState;
+				CheckBoxStates state = ((CShItem) folderView.SelectedNode.Tag).CheckBoxState;
 				for (int i = 0; i < count; i++)
 				{
 					SetListViewItemState(state, filesView.Items[i]);
@@ -447,22 +447,22 @@ namespace DalnoVan.Explorer
 			}
 		}
 		
-		private void AddExchangeListViewItem(System.Windows.Forms.TreeNode node, DalnoVan.Utils.Common.CheckBoxStates parentState)
+		private void AddExchangeListViewItem(TreeNode node, CheckBoxStates parentState)
 		{
-			System.Windows.Forms.ListViewItem lvItem = new System.Windows.Forms.ListViewItem(node.Text);
+			ListViewItem lvItem = new ListViewItem(node.Text);
 			lvItem.ImageIndex = node.ImageIndex;
 			lvItem.Tag = node;
 			filesView.Items.Add(lvItem);
 			if (node != null)
 			{
-				DalnoVan.Plugins.Common.PluginBackupItem item = node.Tag as DalnoVan.Plugins.Common.PluginBackupItem;
+				PluginBackupItem item = node.Tag as PluginBackupItem;
 				SetExchangeLvItemState(lvItem, item, parentState);
 			}
 		}
 
-		private void SetVssExchangeLvItemState(System.Windows.Forms.ListViewItem lvItem, DalnoVan.Plugins.Common.PluginBackupItem item)
+		private void SetVssExchangeLvItemState(ListViewItem lvItem, PluginBackupItem item)
 		{
-			DalnoVan.Utils.Common.CheckBoxStates state;
+			CheckBoxStates state;
 			if(item != null)
 			{
 				string resourceFullPath = item.FullPath;
@@ -470,7 +470,7 @@ namespace DalnoVan.Explorer
 				// LogicalPath\Name.
 				if(item.FullPath == null)
 				{
-					DalnoVan.Plugins.ExchangeVss.ExchangeVssItem eItem = (DalnoVan.Plugins.ExchangeVss.ExchangeVssItem)item;
+					ExchangeVssItem eItem = (ExchangeVssItem)item;
 					resourceFullPath = eItem.Metadata.LogicalPath + "\\" + eItem.Metadata.Name;
 				}
 				
@@ -480,10 +480,10 @@ namespace DalnoVan.Explorer
 				{
 					switch(state)
 					{
-						case DalnoVan.Utils.Common.CheckBoxStates.Checked:
+						case CheckBoxStates.Checked:
 							lvItem.StateImageIndex = 2;
 							break;
-						case DalnoVan.Utils.Common.CheckBoxStates.Partial:
+						case CheckBoxStates.Partial:
 							lvItem.StateImageIndex = 3;
 							break;
 						default:
@@ -495,7 +495,7 @@ namespace DalnoVan.Explorer
 				{
 					// A resource that cannot be backed up still shows the checked-disabled image
 					// when it is scheduled, so the existing selection stays visible.
-					if(state == DalnoVan.Utils.Common.CheckBoxStates.Checked || state == DalnoVan.Utils.Common.CheckBoxStates.Partial)
+					if(state == CheckBoxStates.Checked || state == CheckBoxStates.Partial)
 					{
 						lvItem.StateImageIndex = 5;
 					}
@@ -507,7 +507,7 @@ namespace DalnoVan.Explorer
 			}
 			else
 			{
-				state = DalnoVan.Utils.Common.CheckBoxStates.Unchecked;
+				state = CheckBoxStates.Unchecked;
 				lvItem.StateImageIndex = 4;
 			}
 			
@@ -517,10 +517,10 @@ namespace DalnoVan.Explorer
 			}
 		}
 		
-		private void SetExchangeLvItemState(System.Windows.Forms.ListViewItem lvItem, DalnoVan.Plugins.Common.PluginBackupItem item, DalnoVan.Utils.Common.CheckBoxStates parentState)
+		private void SetExchangeLvItemState(ListViewItem lvItem, PluginBackupItem item, CheckBoxStates parentState)
 		{
 			
-			DalnoVan.Utils.Common.CheckBoxStates state = DalnoVan.Utils.Common.CheckBoxStates.Unchecked;
+			CheckBoxStates state = CheckBoxStates.Unchecked;
 			
 			if (item != null)
 			{
@@ -529,7 +529,7 @@ namespace DalnoVan.Explorer
 					// A fully Checked or Unchecked parent passes its state straight down.
 					// Otherwise the item's state comes from the schedule: Checked if the item
 					// itself is scheduled, ChildChecked if something beneath it is.
-					if (parentState == DalnoVan.Utils.Common.CheckBoxStates.Checked || parentState == DalnoVan.Utils.Common.CheckBoxStates.Unchecked)
+					if (parentState == CheckBoxStates.Checked || parentState == CheckBoxStates.Unchecked)
 					{
 						state = parentState;
 					}
@@ -537,25 +537,25 @@ namespace DalnoVan.Explorer
 					{
 						if (IsExchangeResourceScheduled(item.FullPath))
 						{
-							state = DalnoVan.Utils.Common.CheckBoxStates.Checked;
+							state = CheckBoxStates.Checked;
 						}
 						else
 						{
 							if (IsExchangeResourceChildScheduled(item.FullPath))
 							{
-								state = DalnoVan.Utils.Common.CheckBoxStates.ChildChecked;
+								state = CheckBoxStates.ChildChecked;
 							}
 						}
 					}
 					switch (state)
 					{
-						case DalnoVan.Utils.Common.CheckBoxStates.Checked:
+						case CheckBoxStates.Checked:
 							lvItem.StateImageIndex = 2;
 							break;
-						case DalnoVan.Utils.Common.CheckBoxStates.Unchecked:
+						case CheckBoxStates.Unchecked:
 							lvItem.StateImageIndex = 1;
 							break;
-						case DalnoVan.Utils.Common.CheckBoxStates.ChildChecked:
+						case CheckBoxStates.ChildChecked:
 							lvItem.StateImageIndex = 3;
 							break;
 						default:
@@ -570,7 +570,7 @@ namespace DalnoVan.Explorer
 			
 			// Items that are null or not backupable always end up Unchecked with the disabled
 			// image.
-			state = DalnoVan.Utils.Common.CheckBoxStates.Unchecked;
+			state = CheckBoxStates.Unchecked;
 			lvItem.StateImageIndex = 4;
 			if (item != null)
 			{
@@ -597,29 +597,29 @@ namespace DalnoVan.Explorer
 			return subItems;
 		}
 		
-		private void _AddMAPIListViewItem(System.Windows.Forms.TreeNode node, DalnoVan.Utils.Common.CheckBoxStates state)
+		private void _AddMAPIListViewItem(TreeNode node, CheckBoxStates state)
 		{
 			string[] subItems;
-			System.Windows.Forms.ListViewItem lvItem;
-			DalnoVan.Plugins.MAPI.MAPIBaseNode mailBaseItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)node.Tag;
+			ListViewItem lvItem;
+			MAPIBaseNode mailBaseItem = (MAPIBaseNode)node.Tag;
 			switch(mailBaseItem.Type)
 			{
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIRootNode:
+				case PluginBackupItemType.MAPIRootNode:
 					// The root is never a list entry, only a container, so reaching it here
 					// throws.
-					throw new System.Exception(string.Format("Unexpected MAPIBaseNode.Type: {0}", mailBaseItem.Type));
+					throw new Exception(string.Format("Unexpected MAPIBaseNode.Type: {0}", mailBaseItem.Type));
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIServerNode:
-					DalnoVan.Plugins.MAPI.MAPIServerNode serverNode = (DalnoVan.Plugins.MAPI.MAPIServerNode)mailBaseItem;
+				case PluginBackupItemType.MAPIServerNode:
+					MAPIServerNode serverNode = (MAPIServerNode)mailBaseItem;
 					subItems = this._MakeListViewItemStringArray(new object[]
 					{
 						serverNode.StoresCount
 					});
 					break;
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMailboxStoreNode:
+				case PluginBackupItemType.MAPIMailboxStoreNode:
 				{
-					DalnoVan.Plugins.MAPI.MAPIMailboxStoreNode pstNode = (DalnoVan.Plugins.MAPI.MAPIMailboxStoreNode)mailBaseItem;
+					MAPIMailboxStoreNode pstNode = (MAPIMailboxStoreNode)mailBaseItem;
 					if(pstNode.IsMounted)
 					{
 						// The two nulls are placeholders that push MailboxesCount into the fifth
@@ -640,8 +640,8 @@ namespace DalnoVan.Explorer
 					break;
 				}
 				
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMailboxNode:
-					DalnoVan.Plugins.MAPI.MAPIMailboxNode mailboxNode = (DalnoVan.Plugins.MAPI.MAPIMailboxNode)mailBaseItem;
+				case PluginBackupItemType.MAPIMailboxNode:
+					MAPIMailboxNode mailboxNode = (MAPIMailboxNode)mailBaseItem;
 					if(mailboxNode.IsBackupable)
 					{
 						subItems = this._MakeListViewItemStringArray(new object[]
@@ -660,8 +660,8 @@ namespace DalnoVan.Explorer
 					}
 					break;
 				
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIPublicFolderStoreNode:
-					DalnoVan.Plugins.MAPI.MAPIPublicFolderStoreNode pfNode = (DalnoVan.Plugins.MAPI.MAPIPublicFolderStoreNode)mailBaseItem;
+				case PluginBackupItemType.MAPIPublicFolderStoreNode:
+					MAPIPublicFolderStoreNode pfNode = (MAPIPublicFolderStoreNode)mailBaseItem;
 					if(pfNode.IsMounted)
 					{
 						subItems = this._MakeListViewItemStringArray(new object[]
@@ -681,8 +681,8 @@ namespace DalnoVan.Explorer
 					}
 					break;
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIPublicFolderNode:
-					DalnoVan.Plugins.MAPI.MAPIPublicFolderNode publicFolderNode = (DalnoVan.Plugins.MAPI.MAPIPublicFolderNode)mailBaseItem;
+				case PluginBackupItemType.MAPIPublicFolderNode:
+					MAPIPublicFolderNode publicFolderNode = (MAPIPublicFolderNode)mailBaseItem;
 					subItems = this._MakeListViewItemStringArray(new object[]
 					{
 						publicFolderNode.FormattedSize,
@@ -692,8 +692,8 @@ namespace DalnoVan.Explorer
 					});
 					break;
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIFolderNode:
-					DalnoVan.Plugins.MAPI.MAPIFolderNode folderNode = (DalnoVan.Plugins.MAPI.MAPIFolderNode)mailBaseItem;
+				case PluginBackupItemType.MAPIFolderNode:
+					MAPIFolderNode folderNode = (MAPIFolderNode)mailBaseItem;
 					subItems = this._MakeListViewItemStringArray(new object[]
 					{
 						folderNode.FormattedSize,
@@ -703,9 +703,9 @@ namespace DalnoVan.Explorer
 					});
 					break;
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMessageNode:
+				case PluginBackupItemType.MAPIMessageNode:
 				{
-					DalnoVan.Plugins.MAPI.MAPIMessageNode messageNode = (DalnoVan.Plugins.MAPI.MAPIMessageNode)mailBaseItem;
+					MAPIMessageNode messageNode = (MAPIMessageNode)mailBaseItem;
 					// The nulls leave the item and folder count columns empty, so AttachmentsCount
 					// falls into the fifth slot.
 					subItems = this._MakeListViewItemStringArray(new object[]
@@ -719,8 +719,8 @@ namespace DalnoVan.Explorer
 					break;
 				}
 
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIAttachmentNode:
-					DalnoVan.Plugins.MAPI.MAPIAttachmentNode attachmentNode = (DalnoVan.Plugins.MAPI.MAPIAttachmentNode)mailBaseItem;
+				case PluginBackupItemType.MAPIAttachmentNode:
+					MAPIAttachmentNode attachmentNode = (MAPIAttachmentNode)mailBaseItem;
 					subItems = this._MakeListViewItemStringArray(new object[]
 					{
 						attachmentNode.FormattedSize
@@ -728,11 +728,11 @@ namespace DalnoVan.Explorer
 					break;
 
 				default:
-					throw new System.Exception(string.Format("Unhandled MAPIBaseNode.Type: {0}", mailBaseItem.Type));
+					throw new Exception(string.Format("Unhandled MAPIBaseNode.Type: {0}", mailBaseItem.Type));
 			}
 			subItems[0] = node.Text;
 			subItems[1] = mailBaseItem.DisplayType;
-			lvItem = new System.Windows.Forms.ListViewItem(subItems);
+			lvItem = new ListViewItem(subItems);
 			// Lets the name cell use the tree node's fore colour without recolouring the other
 			// cells.
 			lvItem.UseItemStyleForSubItems = false;
@@ -789,19 +789,19 @@ namespace DalnoVan.Explorer
 				// any other node its tree children. Each child inherits the selected node's check
 				// state.
 				Type objectType = folderView.SelectedNode.Tag.GetType();
-				if(objectType.Equals(typeof(DalnoVanExplorer.ExchStorageGroup)))
+				if(objectType.Equals(typeof(ExchStorageGroup)))
 				{
-					DalnoVanExplorer.ExchStorageGroup storageGroup = (DalnoVanExplorer.ExchStorageGroup)folderView.SelectedNode.Tag;
-					foreach (System.Windows.Forms.TreeNode childNode in storageGroup.ChildNodes)
+					ExchStorageGroup storageGroup = (ExchStorageGroup)folderView.SelectedNode.Tag;
+					foreach (TreeNode childNode in storageGroup.ChildNodes)
 					{
 						AddExchangeListViewItem(childNode, storageGroup.CheckBoxState);
 					}
 				}
 				else
 				{
-					foreach (System.Windows.Forms.TreeNode childNode in folderView.SelectedNode.Nodes)
+					foreach (TreeNode childNode in folderView.SelectedNode.Nodes)
 					{
-						AddExchangeListViewItem(childNode, ((DalnoVan.Plugins.Common.PluginBackupItem)folderView.SelectedNode.Tag).CheckBoxState);
+						AddExchangeListViewItem(childNode, ((PluginBackupItem)folderView.SelectedNode.Tag).CheckBoxState);
 					}
 				}
 			}
@@ -811,14 +811,14 @@ namespace DalnoVan.Explorer
 			}
 		}
 		
-		private void _AddHeaderColumn(System.Windows.Forms.ColumnHeader column)
+		private void _AddHeaderColumn(ColumnHeader column)
 		{
 			filesView.Columns.Add(column);
 		}
 		
-		private void _BuildListViewHeaders(System.Windows.Forms.TreeNode node)
+		private void _BuildListViewHeaders(TreeNode node)
 		{
-			DalnoVan.Plugins.MAPI.MAPIBaseNode mailBaseItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)node.Tag;
+			MAPIBaseNode mailBaseItem = (MAPIBaseNode)node.Tag;
 			if (currentListView == ListViews.MAPI)
 			{
 				// Headers are only rebuilt when the node type changes, which keeps column widths
@@ -842,45 +842,45 @@ namespace DalnoVan.Explorer
 			_AddHeaderColumn(ColumnHeaderType);
 			switch (mailBaseItem.Type)
 			{
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIAttachmentNode:
+				case PluginBackupItemType.MAPIAttachmentNode:
 					// Attachments have no children to list, so selecting one throws.
-					throw new System.Exception(string.Format("Unexpected MAPIBaseNode.Type: {0}", mailBaseItem.Type));
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIRootNode:
+					throw new Exception(string.Format("Unexpected MAPIBaseNode.Type: {0}", mailBaseItem.Type));
+				case PluginBackupItemType.MAPIRootNode:
 					_AddHeaderColumn(columnStoresCount);
 					break;
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIServerNode:
+				case PluginBackupItemType.MAPIServerNode:
 					_AddHeaderColumn(ColumnHeaderSize);
 					_AddHeaderColumn(columnItemsTotalCount);
 					_AddHeaderColumn(columnMailboxesCount);
 					_AddHeaderColumn(columnPublicFoldersCount);
 					_AddHeaderColumn(columnMessagesCount);
 					break;
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMailboxStoreNode:
+				case PluginBackupItemType.MAPIMailboxStoreNode:
 					_AddHeaderColumn(ColumnHeaderSize);
 					_AddHeaderColumn(columnItemsTotalCount);
 					_AddHeaderColumn(columnFoldersCount);
 					_AddHeaderColumn(columnMessagesCount);
 					break;
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIPublicFolderStoreNode:
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMailboxNode:
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIPublicFolderNode:
+				case PluginBackupItemType.MAPIPublicFolderStoreNode:
+				case PluginBackupItemType.MAPIMailboxNode:
+				case PluginBackupItemType.MAPIPublicFolderNode:
 					_AddHeaderColumn(ColumnHeaderSize);
 					_AddHeaderColumn(columnItemsTotalCount);
 					_AddHeaderColumn(columnSubfoldersCount);
 					_AddHeaderColumn(columnMessagesCount);
 					break;
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIFolderNode:
+				case PluginBackupItemType.MAPIFolderNode:
 					_AddHeaderColumn(ColumnHeaderSize);
 					_AddHeaderColumn(columnItemsTotalCount);
 					_AddHeaderColumn(columnSubfoldersCount);
 					_AddHeaderColumn(columnMessagesCount);
 					_AddHeaderColumn(columnAttachmentsCount);
 					break;
-				case DalnoVan.Plugins.Common.PluginBackupItemType.MAPIMessageNode:
+				case PluginBackupItemType.MAPIMessageNode:
 					_AddHeaderColumn(ColumnHeaderSize);
 					break;
 				default:
-					throw new System.Exception(string.Format("Unhandled MAPIBaseNode.Type: {0}", mailBaseItem.Type));
+					throw new Exception(string.Format("Unhandled MAPIBaseNode.Type: {0}", mailBaseItem.Type));
 			}
 			_prevNodeType = mailBaseItem.Type;
 		}
@@ -888,17 +888,17 @@ namespace DalnoVan.Explorer
 		private void _FillListView()
 		{
 			filesView.BeginUpdate();
-			System.Windows.Forms.TreeNode selectedNode;
+			TreeNode selectedNode;
 			try
 			{
 				selectedNode = folderView.SelectedNode;
 				_BuildListViewHeaders(selectedNode);
 				filesView.Items.Clear();
-				DalnoVan.Utils.Common.CheckBoxStates state;
-				if (selectedNode.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMessageNode))
+				CheckBoxStates state;
+				if (selectedNode.Tag.GetType() == typeof(MAPIMessageNode))
 				{
-					DalnoVan.Plugins.MAPI.MAPIMessageNode msgNode = (DalnoVan.Plugins.MAPI.MAPIMessageNode)selectedNode.Tag;
-					foreach (System.Windows.Forms.TreeNode child in msgNode.ChildNodes)
+					MAPIMessageNode msgNode = (MAPIMessageNode)selectedNode.Tag;
+					foreach (TreeNode child in msgNode.ChildNodes)
 					{
 						_SetMAPINodeImage(child);
 						// Attachments of a message cannot be ticked on their own. They always show
@@ -906,45 +906,45 @@ namespace DalnoVan.Explorer
 						// those listed throws.
 						switch(msgNode.CheckBoxState)
 						{
-							case DalnoVan.Utils.Common.CheckBoxStates.Checked:
-							case DalnoVan.Utils.Common.CheckBoxStates.PartialDisabled:
-								state = DalnoVan.Utils.Common.CheckBoxStates.CheckedDisabled;
+							case CheckBoxStates.Checked:
+							case CheckBoxStates.PartialDisabled:
+								state = CheckBoxStates.CheckedDisabled;
 								break;
-							case DalnoVan.Utils.Common.CheckBoxStates.Unchecked:
-								state = DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled;
+							case CheckBoxStates.Unchecked:
+								state = CheckBoxStates.UncheckedDisabled;
 								break;
 							default:
-								throw new System.Exception(string.Format("Unhandled PluginBackupItem.CheckBoxState: {0}", msgNode.CheckBoxState));
+								throw new Exception(string.Format("Unhandled PluginBackupItem.CheckBoxState: {0}", msgNode.CheckBoxState));
 						}
 						_AddMAPIListViewItem(child, state);
 					}
 				}
-				else if (selectedNode.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMailboxNode))
+				else if (selectedNode.Tag.GetType() == typeof(MAPIMailboxNode))
 				{
-					System.Collections.ArrayList childCollection = ((DalnoVan.Plugins.MAPI.MAPIMailboxNode)selectedNode.Tag).ChildCollection;
+					ArrayList childCollection = ((MAPIMailboxNode)selectedNode.Tag).ChildCollection;
 					// A collection that holds only a single null entry is skipped; any other
 					// collection, including an empty one, is listed.
 					if (childCollection.Count != 1 || childCollection[0] != null)
 					{
-						foreach (System.Windows.Forms.TreeNode child in childCollection)
+						foreach (TreeNode child in childCollection)
 						{
-							_AddMAPIListViewItem(child, ((DalnoVan.Plugins.MAPI.MAPIBaseNode)child.Tag).CheckBoxState);
+							_AddMAPIListViewItem(child, ((MAPIBaseNode)child.Tag).CheckBoxState);
 						}
 					}
 				}
 				else
 				{
-					foreach (System.Windows.Forms.TreeNode child in selectedNode.Nodes)
+					foreach (TreeNode child in selectedNode.Nodes)
 					{
 						// Mailbox nodes that failed to load are listed as unchecked and disabled,
 						// whatever state they hold.
-						if (child.Tag.GetType() == typeof(DalnoVan.Plugins.MAPI.MAPIMailboxNode) && ((DalnoVan.Plugins.MAPI.MAPIMailboxNode)child.Tag).IsErrorNode)
+						if (child.Tag.GetType() == typeof(MAPIMailboxNode) && ((MAPIMailboxNode)child.Tag).IsErrorNode)
 						{
-							_AddMAPIListViewItem(child, DalnoVan.Utils.Common.CheckBoxStates.UncheckedDisabled);
+							_AddMAPIListViewItem(child, CheckBoxStates.UncheckedDisabled);
 						}
 						else
 						{
-							_AddMAPIListViewItem(child, ((DalnoVan.Plugins.MAPI.MAPIBaseNode)child.Tag).CheckBoxState);
+							_AddMAPIListViewItem(child, ((MAPIBaseNode)child.Tag).CheckBoxState);
 						}
 					}
 				}
@@ -964,8 +964,8 @@ namespace DalnoVan.Explorer
 			{
 				// serverName must be a key already added to SqlServerRootList when the tree was
 				// built.
-				DalnoVanExplorer.SQLDbServer sqlDbServer = (DalnoVanExplorer.SQLDbServer)SqlServerRootList[serverName].Tag;
-				foreach (DalnoVan.Plugins.SQLServer.SQLServerDatabase database in sqlDbServer.DbServer.Databases)
+				SQLDbServer sqlDbServer = (SQLDbServer)SqlServerRootList[serverName].Tag;
+				foreach (SQLServerDatabase database in sqlDbServer.DbServer.Databases)
 				{
 					AddSQLListViewItem(database, sqlDbServer.CheckBoxState);
 				}
