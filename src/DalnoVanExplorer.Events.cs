@@ -349,8 +349,7 @@ namespace DalnoVan.Explorer
                      * parent who is Indeterminate must not be toggled ;
                      * therefore we escape upfront in that case.
                      */
-                    DalnoVan.Plugins.MAPI.MAPIBaseNode mapiItem;
-                    mapiItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)e.Node.Tag;
+                    DalnoVan.Plugins.MAPI.MAPIBaseNode mapiItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)e.Node.Tag;
                     /* Check Indeterminate case */
                     if (!mapiItem.IsBackupable
                         && CheckBoxStates.Indeterminate == mapiItem.CheckBoxState)
@@ -493,13 +492,10 @@ namespace DalnoVan.Explorer
         /// </summary>
         private void _UpdateMAPIListViewItemsState()
         {
-            DalnoVan.Plugins.MAPI.MAPIBaseNode mapiItem;
-            TreeNode tn;
-
             foreach (ListViewItem lvi in this.filesView.Items)
             {
-                tn = (TreeNode)lvi.Tag;
-                mapiItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)tn.Tag;
+                TreeNode tn = (TreeNode)lvi.Tag;
+                DalnoVan.Plugins.MAPI.MAPIBaseNode mapiItem = (DalnoVan.Plugins.MAPI.MAPIBaseNode)tn.Tag;
                 _SetMAPIListViewItemState(lvi, mapiItem.CheckBoxState);
             }
         }
@@ -722,9 +718,7 @@ namespace DalnoVan.Explorer
         private void Browse(ListViewItem browseMe)
         {
             var resourceNode = (TreeNode)browseMe.Tag;
-            ResourceType nodeResourceType;
-
-            nodeResourceType = ((DalnoVan.Plugins.Common.PluginBackupItem)resourceNode.Tag).Type;
+            ResourceType nodeResourceType = ((DalnoVan.Plugins.Common.PluginBackupItem)resourceNode.Tag).Type;
             // A storage group has nothing to browse into, so a double-click toggles it like a
             // check-box click.
             if (nodeResourceType == ResourceType.ExchStorageGroup)

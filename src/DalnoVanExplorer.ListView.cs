@@ -26,8 +26,6 @@ namespace DalnoVan.Explorer
 	{
 		private void StartUpDirectoryChanged()
 		{
-			SQLServerBackend sqlServerBackend;
-			TreeNode sqlServerRoot;
 			if (ParentForm == null)
 			{
 				return;
@@ -124,8 +122,8 @@ namespace DalnoVan.Explorer
 				{
 					if (sqlServPlugin.SqlServerConfig.Active == true)
 					{
-						sqlServerBackend = sqlServPlugin.SqlServerBackend;
-						sqlServerRoot = sqlServerBackend.GetBackupItems();
+						SQLServerBackend sqlServerBackend = sqlServPlugin.SqlServerBackend;
+						TreeNode sqlServerRoot = sqlServerBackend.GetBackupItems();
 						if (sqlServerRoot != null)
 						{
 							folderView.Nodes.Add(sqlServerRoot);
@@ -600,7 +598,6 @@ namespace DalnoVan.Explorer
 		private void _AddMAPIListViewItem(TreeNode node, CheckBoxStates state)
 		{
 			string[] subItems;
-			ListViewItem lvItem;
 			MAPIBaseNode mailBaseItem = (MAPIBaseNode)node.Tag;
 			switch(mailBaseItem.Type)
 			{
@@ -732,7 +729,7 @@ namespace DalnoVan.Explorer
 			}
 			subItems[0] = node.Text;
 			subItems[1] = mailBaseItem.DisplayType;
-			lvItem = new ListViewItem(subItems);
+			ListViewItem lvItem = new ListViewItem(subItems);
 			// Lets the name cell use the tree node's fore colour without recolouring the other
 			// cells.
 			lvItem.UseItemStyleForSubItems = false;
@@ -747,7 +744,6 @@ namespace DalnoVan.Explorer
 		
 		private void UpdateListView(ListViews newView)
 		{
-			int i;
 			// Returns early when the view is unchanged, so items and columns are left in place.
 			if (currentListView == newView)
 			{
@@ -760,7 +756,7 @@ namespace DalnoVan.Explorer
 			filesView.Items.Clear();
 			// Column 0 holds the name and is always kept; the remaining columns are rebuilt for
 			// the new view.
-			for (i = filesView.Columns.Count - 1; i >= 1; i--)
+			for (int i = filesView.Columns.Count - 1; i >= 1; i--)
 			{
 				filesView.Columns.RemoveAt(i);
 			}
@@ -888,10 +884,9 @@ namespace DalnoVan.Explorer
 		private void _FillListView()
 		{
 			filesView.BeginUpdate();
-			TreeNode selectedNode;
 			try
 			{
-				selectedNode = folderView.SelectedNode;
+				TreeNode selectedNode = folderView.SelectedNode;
 				_BuildListViewHeaders(selectedNode);
 				filesView.Items.Clear();
 				CheckBoxStates state;

@@ -208,8 +208,7 @@ namespace DalnoVan.Explorer
 
             // Get node at click location
             int iResult = 0;
-            TVHitTestInfo hitTest;
-            hitTest = new TVHitTestInfo();
+            TVHitTestInfo hitTest = new TVHitTestInfo();
             hitTest.pt.x = iXClientPos;
             hitTest.pt.y = iYClientPos;
             hitTest.flags = 0;
@@ -245,8 +244,7 @@ namespace DalnoVan.Explorer
 
             // Get node at click location
             int iResult = 0;
-            LVHitTestInfo hitTest;
-            hitTest = new LVHitTestInfo();
+            LVHitTestInfo hitTest = new LVHitTestInfo();
             hitTest.pt.x = iXClientPos;
             hitTest.pt.y = iYClientPos;
             hitTest.flags = 0;

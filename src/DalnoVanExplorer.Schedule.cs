@@ -522,10 +522,9 @@ namespace DalnoVan.Explorer
                 }
             }
 
-            int j;
             if (resourcesToDelete.Count > 0)
             {
-                for (j = 0; j < resourcesToDelete.Count; j++)
+                for (int j = 0; j < resourcesToDelete.Count; j++)
                 {
                     m_ExchangeStoreResources.Remove(resourcesToDelete[j]);
                 }

@@ -862,8 +862,7 @@ namespace DalnoVan.Explorer
 		//===========================================================================
 		private void SetTVIItem(TreeNode treeNode, int imageIndex)
 		{
-			TVItem tvi;
-			tvi = new TVItem();
+			TVItem tvi = new TVItem();
 			// A node that has not been added to a tree view has no native item yet, so it is
 			// skipped and only the stored state changes.
 			if (treeNode.TreeView != null)
