@@ -89,9 +89,9 @@ namespace DalnoVan.Plugins.MAPI
     }
 
     /// <summary>
-    /// A mailbox node. Its ID is its FullIDPath, the names from the root down, each followed by "\".
-    /// A mailbox keeps its folders in ChildCollection, outside the tree; every other node's
-    /// ChildCollection stays empty.
+    /// A node of the mailbox tree. Its ID is its FullIDPath, the names from the root down, each
+    /// followed by "\". A mailbox keeps its folders in ChildCollection, outside the tree; every
+    /// other node's ChildCollection stays empty.
     /// </summary>
     public class MAPIBaseNode : PluginBackupItem
     {
