@@ -301,23 +301,7 @@ namespace DalnoVan.Explorer
 
             if (item != null && item.Children.Count > 0)
             {
-                int checkCounter = 0;
-
-                foreach (ExchangeVssItem child in item.Children)
-                {
-                    if (child.CheckBoxState == CheckBoxStates.Checked)
-                        checkCounter++;
-                }
-
-                CheckBoxStates state = CheckBoxStates.Checked;
-                // Counts only fully Checked children. A child in the partial state makes the
-                // parent partial, not checked. For example, 2 of 3 checked gives ChildrenModified,
-                // and 0 of 3 with none partial gives Unchecked.
-                if (item.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Unchecked || child.CheckBoxState == CheckBoxStates.None))
-                    state = CheckBoxStates.Unchecked;
-                else if (checkCounter != item.Children.Count)
-                    state = CheckBoxStates.ChildrenModified;
-
+                CheckBoxStates state = GetExchangeVssParentState(item.Children);
                 item.CheckBoxState = state;
                 this.SetTreeNodeState(selectedNode, state, false);
 
@@ -343,20 +327,27 @@ namespace DalnoVan.Explorer
                 ExchangeVssItem parentItem = selectedNode.Parent.Tag as ExchangeVssItem;
                 if (selectedItem != null && parentItem != null)
                 {
-                    // The parent's state is worked out from all of its children: Checked when all
-                    // are, Unchecked when none is ticked, otherwise partial.
-                    if (parentItem.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Checked))
-                        parentItem.CheckBoxState = CheckBoxStates.Checked;
-                    else if (parentItem.Children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Unchecked || child.CheckBoxState == CheckBoxStates.None))
-                        parentItem.CheckBoxState = CheckBoxStates.Unchecked;
-                    else
-                        parentItem.CheckBoxState = CheckBoxStates.ChildrenModified;
+                    parentItem.CheckBoxState = GetExchangeVssParentState(parentItem.Children);
                     this.SetTreeNodeState(selectedNode.Parent, parentItem.CheckBoxState, false);
 
                     //set parent
                     this.UpdateParentExchangeVssTreeNode(selectedNode.Parent);
                 }
             }
+        }
+
+        /// <summary>
+        /// The state a parent takes from all of its children: Checked when all are, Unchecked when
+        /// none is ticked (each Unchecked or None), otherwise partial. A partial child therefore
+        /// makes the parent partial; for example, 2 of 3 checked gives ChildrenModified.
+        /// </summary>
+        private static CheckBoxStates GetExchangeVssParentState(List<ExchangeVssItem> children)
+        {
+            if (children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Checked))
+                return CheckBoxStates.Checked;
+            if (children.TrueForAll(child => child.CheckBoxState == CheckBoxStates.Unchecked || child.CheckBoxState == CheckBoxStates.None))
+                return CheckBoxStates.Unchecked;
+            return CheckBoxStates.ChildrenModified;
         }
 
         private void UpdateChildrenExchangeVssTreeNode(TreeNode selectedNode)
